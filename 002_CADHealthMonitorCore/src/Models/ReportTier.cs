@@ -1,0 +1,10 @@
+namespace CADHealthMonitor.Core.Models;
+
+/// <summary>
+/// Report edition tier
+/// </summary>
+public enum ReportTier
+{
+    Free = 0,
+    Pro = 1
+}
