@@ -3,60 +3,6 @@ using System.Collections.Generic;
 
 namespace CADHealthMonitor.Core.Models
 {
-    #region Enums
-
-    /// <summary>
-    /// SaveSnapshot stores these names as strings, so renaming a member splits the history for that
-    /// product.
-    /// </summary>
-    public enum AutodeskProduct
-    {
-        AutoCAD,
-        Revit,
-        Civil3D,
-        Inventor,
-        Unknown
-    }
-
-    /// <summary>
-    /// The numeric values rise with seriousness, so comparing or sorting by value orders issues
-    /// from Medium to Critical.
-    /// </summary>
-    public enum Severity
-    {
-        Medium = 0,
-        High = 1,
-        Critical = 2
-    }
-
-    public enum KeywordCategory
-    {
-        Behavior,
-        Error,
-        Crash
-    }
-
-    public enum MatchLevel
-    {
-        Low,
-        Medium,
-        High
-    }
-
-    public enum ReportTier
-    {
-        Standard,
-        Professional
-    }
-
-    public enum HealthStatus
-    {
-        Healthy,
-        Moderate,
-        Critical
-    }
-    #endregion
-
     #region Installed Product
 
     public class InstalledProduct

@@ -283,9 +283,9 @@ public static class CheckTranslations
         Dictionary<string, string> d)
     {
         var ver = D(d, "FrameworkVersion", "?");
-        // Only Ok gets the checkmark. Every other status, Failed included, gets the "update to
+        // Only Passed gets the checkmark. Every other status, Failed included, gets the "update to
         // 4.8+" text, with "?" when FrameworkVersion is absent.
-        if (status == CADHealthMonitor.Core.Diagnostics.CheckStatus.Ok)
+        if (status == CADHealthMonitor.Core.Diagnostics.CheckStatus.Passed)
             return lang switch
             {
                 "de" => $".NET Framework {ver} ✓",

@@ -391,7 +391,7 @@ namespace CADHealthMonitor.Core.Reports
                     sb.AppendLine($@"<div class='diagnostic-item {checkStatus}'>
                         <div class='status-icon'>{check.StatusIcon}</div>
                         <div class='content'>
-                            <div class='check-name'>{displayName}{(check.Severity > CheckSeverity.Info ? $"<span class='severity {check.Severity.ToString().ToLower()}'>{check.DisplaySeverity}</span>" : "")}</div>
+                            <div class='check-name'>{displayName}{(check.Severity > CheckSeverity.None ? $"<span class='severity {check.Severity.ToString().ToLower()}'>{check.DisplaySeverity}</span>" : "")}</div>
                             <div class='message'>{message}</div>");
 
                     // The fix suggestion is hidden for passed checks, even when one is set.
@@ -714,8 +714,8 @@ body {{ font-family: 'Segoe UI', Tahoma, Arial, sans-serif; background: linear-g
                     var displayMsg = check.DisplayMessage;
                     var fixSugg = check.DisplayFixSuggestion;
                     // The severity tag follows the same rule as the HTML badge: only severities
-                    // above Info are tagged.
-                    var severityTag = check.Severity > CheckSeverity.Info ? $" [{check.DisplaySeverity}]" : "";
+                    // above None are tagged.
+                    var severityTag = check.Severity > CheckSeverity.None ? $" [{check.DisplaySeverity}]" : "";
 
                     sb.AppendLine($"  {icon} {check.Id}: {displayName}{severityTag}");
                     sb.AppendLine($"    {displayMsg}");
