@@ -36,6 +36,12 @@ public abstract class ProductAdapterBase : IProductAdapter
         return false;
     }
 
+    /// <summary>
+    /// The first listed log folder that exists, as a full path, or null when none does.
+    /// </summary>
+    public string? GetExistingLogFolder() =>
+        LogFolderPaths.Select(folder => Path.Combine(LocalAppData, folder)).FirstOrDefault(Directory.Exists);
+
     public virtual List<LogFile> GetLogFiles(int daysBack = 30)
     {
         var logFiles = new List<LogFile>();

@@ -1,0 +1,83 @@
+using CADHealthMonitor.Core;
+using CADHealthMonitor.Core.Detection;
+using CADHealthMonitor.Core.Models;
+
+namespace CADHealthMonitor.Tests;
+
+/// <summary>Detection and the background monitor, with the local application data folder in a temp folder.</summary>
+public class ProductDetectionTests : IDisposable
+{
+    private readonly TempDir _appData = new();
+    private readonly string? _oldXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public ProductDetectionTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _appData.Path);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldXdg);
+        _appData.Dispose();
+    }
+
+    private string CreateRevitLogFolder()
+    {
+        var folder = Path.Combine(_appData.Path, @"Autodesk\Revit");
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    [Fact]
+    public void DetectsOnlyProductsWhoseLogFolderExists()
+    {
+        Assert.Empty(new ProductDetector().DetectInstalledProducts());
+
+        var folder = CreateRevitLogFolder();
+        File.WriteAllText(Path.Combine(folder, "session.log"), "started");
+
+        var product = Assert.Single(new ProductDetector().DetectInstalledProducts());
+        Assert.Equal(AutodeskProduct.Revit, product.Product);
+        Assert.Equal(folder, product.LogPath);
+        Assert.NotNull(product.LastUsed);
+    }
+
+    [Fact]
+    public void GetLogFilesKeepsRecentLogsNewestFirst()
+    {
+        var folder = Path.Combine(_appData.Path, "logs");
+        Directory.CreateDirectory(Path.Combine(folder, "sub"));
+        var files = new[] { ("old.log", -40), ("newer.txt", -2), ("sub/newest.err", -1), ("notes.md", -1) };
+        foreach (var (name, days) in files)
+        {
+            var path = Path.Combine(folder, name);
+            File.WriteAllText(path, "x");
+            File.SetLastWriteTime(path, DateTime.Now.AddDays(days));
+        }
+
+        var product = new InstalledProduct { Product = AutodeskProduct.Inventor, LogPath = folder };
+        var logs = new ProductDetector().GetLogFiles(product, 30);
+
+        Assert.Equal(new[] { "newest.err", "newer.txt" }, logs.Select(l => l.FileName));
+        Assert.All(logs, l => Assert.Equal(AutodeskProduct.Inventor, l.Product));
+    }
+
+    [Fact]
+    public async Task MonitorAlertsOnRecentFatalErrorOnly()
+    {
+        var log = Path.Combine(CreateRevitLogFolder(), "session.log");
+        using var monitor = new BackgroundMonitor();
+        var alerts = new List<MonitorAlertEventArgs>();
+        monitor.AlertRaised += (_, e) => alerts.Add(e);
+
+        File.WriteAllText(log, "[INFO] Model opened\n[INFO] Saved\n");
+        var clean = await monitor.CheckNowAsync();
+        Assert.True(clean.Success);
+        Assert.Equal(1, clean.ProductsChecked);
+        Assert.Empty(alerts);
+
+        File.WriteAllText(log, "[INFO] Model opened\n[ERROR] FATAL ERROR: Revit has encountered a serious error\n");
+        var result = await monitor.CheckNowAsync();
+        Assert.True(result.HasAlerts);
+        var alert = Assert.Single(alerts);
+        Assert.Equal("Critical", alert.Severity);
+        Assert.Contains("FATAL ERROR", alert.Detail);
+    }
+}
