@@ -7,16 +7,9 @@ namespace CADHealthMonitor.Tests;
 /// <summary>Detection and the background monitor, with the local application data folder in a temp folder.</summary>
 public class ProductDetectionTests : IDisposable
 {
-    private readonly TempDir _appData = new();
-    private readonly string? _oldXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly AppDataScope _appData = new();
 
-    public ProductDetectionTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _appData.Path);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldXdg);
-        _appData.Dispose();
-    }
+    public void Dispose() => _appData.Dispose();
 
     private string CreateRevitLogFolder()
     {
