@@ -556,7 +556,7 @@ namespace CADHealthMonitor.App.ViewModels
                 var report = await _engine.RunAnalysisAsync(
                     SelectedProduct,
                     UserDescription,
-                    days: 30,
+                    daysBack: 30,
                     _cts.Token);
 
                 CurrentReport = report;
@@ -1013,7 +1013,7 @@ namespace CADHealthMonitor.App.ViewModels
             Application.Current?.Dispatcher?.Invoke(() =>
             {
                 ProgressPercent = e.PercentComplete;
-                ProgressStatus = e.Status;
+                ProgressStatus = _language == "ar" ? e.Status : e.StatusEn;
             });
         }
 
@@ -1126,9 +1126,9 @@ namespace CADHealthMonitor.App.ViewModels
 
                 AutodeskProduct? product = null;
                 // The checks run in order and the first match wins. For example, "acad_revit.log"
-                // maps to AutoCad. Names containing "journal" are treated as Revit.
+                // maps to AutoCAD. Names containing "journal" are treated as Revit.
                 if (fileName.Contains("acad") || fileName.Contains("autocad"))
-                    product = AutodeskProduct.AutoCad;
+                    product = AutodeskProduct.AutoCAD;
                 else if (fileName.Contains("revit") || fileName.Contains("journal"))
                     product = AutodeskProduct.Revit;
                 else if (fileName.Contains("c3d") || fileName.Contains("civil"))

@@ -1,0 +1,30 @@
+using System.Windows;
+using CADHealthMonitor.Core;
+using Licensing;
+
+namespace CADHealthMonitor.App
+{
+    /// <summary>
+    /// Start of the program: crash reports first, then the licence. The main window opens only
+    /// with a valid licence or running trial, or after a valid activation in the licence window.
+    /// </summary>
+    public partial class App : Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            CrashReportCollector.Initialize();
+
+            var license = new LicenseManager();
+            if (!license.Check().IsValid && new LicenseWindow(license).ShowDialog() != true)
+            {
+                Shutdown();
+                return;
+            }
+
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
+            MainWindow = new MainWindow();
+            MainWindow.Show();
+        }
+    }
+}
