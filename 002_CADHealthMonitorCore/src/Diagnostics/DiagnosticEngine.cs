@@ -649,7 +649,7 @@ public class DiagnosticEngine
             var translation = _knowledgeBase.GetTranslation(issue.ProblemId, lang);
             if (translation?.Actions != null && translation.Actions.Count > 0)
             {
-                foreach (var action in translation.Actions)
+                foreach (var (action, index) in translation.Actions.Select((a, i) => (a, i)))
                 {
                     // Translated actions are de-duplicated by their localized Title. The
                     // untranslated branch below de-duplicates by TitleEn, so the same action
@@ -659,7 +659,7 @@ public class DiagnosticEngine
                         report.ImmediateActions.Add(new ActionItem
                         {
                             Title = action,
-                            TitleEn = issue.Problem?.ImmediateActions?.FirstOrDefault() ?? action,
+                            TitleEn = issue.Problem?.ImmediateActions?.ElementAtOrDefault(index) ?? action,
                             Priority = "Now",
                             Importance = issue.Severity
                         });

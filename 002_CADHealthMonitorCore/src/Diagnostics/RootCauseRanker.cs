@@ -223,9 +223,10 @@ public class RootCauseRanker
                 }
             }
 
-            // مقارنة مع قاعدة المعرفة / Compare with knowledge base match
+            // مقارنة مع قاعدة المعرفة / Compare with knowledge base match, which names the issue by
+            // its translated title, or by its id when it has no translation
             if (item.KnowledgeBaseMatch != null &&
-                item.KnowledgeBaseMatch.Contains(issue.ProblemId, StringComparison.OrdinalIgnoreCase))
+                item.KnowledgeBaseMatch.Contains(issue.Translation?.Title ?? issue.ProblemId, StringComparison.OrdinalIgnoreCase))
             {
                 matchCount++;
                 score += item.Weight * 0.3;

@@ -99,6 +99,7 @@ namespace CADHealthMonitor.Core.Reports
                 {
                     ["save a safe copy"]              = "Sichere Kopie sofort speichern",
                     ["save backup"]                   = "Sicherungskopie speichern",
+                    ["restart the application every 4 hours"] = "Alle 4 Stunden neu starten",
                     ["restart the application"]       = "Anwendung neu starten",
                     ["restart autocad"]               = "AutoCAD neu starten",
                     ["restart revit"]                 = "Revit neu starten",
@@ -110,7 +111,6 @@ namespace CADHealthMonitor.Core.Reports
                     ["save regularly"]                = "Regelmäßig speichern",
                     ["save your work every"]          = "Arbeit alle 30 Minuten speichern",
                     ["check data integrity"]          = "Datenintegrität prüfen",
-                    ["restart every 4 hours"]         = "Alle 4 Stunden neu starten",
                     ["update drivers"]                = "Treiber aktualisieren",
                     ["check for updates"]             = "Nach Updates suchen",
                     ["reduce complexity"]             = "Komplexität reduzieren",
@@ -122,6 +122,7 @@ namespace CADHealthMonitor.Core.Reports
                 {
                     ["save a safe copy"]              = "Guardar copia segura inmediatamente",
                     ["save backup"]                   = "Guardar copia de seguridad",
+                    ["restart the application every 4 hours"] = "Reiniciar cada 4 horas",
                     ["restart the application"]       = "Reiniciar la aplicación",
                     ["restart autocad"]               = "Reiniciar AutoCAD",
                     ["restart revit"]                 = "Reiniciar Revit",
@@ -133,7 +134,6 @@ namespace CADHealthMonitor.Core.Reports
                     ["save regularly"]                = "Guardar periódicamente",
                     ["save your work every"]          = "Guardar trabajo cada 30 minutos",
                     ["check data integrity"]          = "Verificar integridad de datos",
-                    ["restart every 4 hours"]         = "Reiniciar cada 4 horas",
                     ["update drivers"]                = "Actualizar controladores",
                     ["check for updates"]             = "Buscar actualizaciones",
                     ["reduce complexity"]             = "Reducir complejidad",
@@ -145,6 +145,7 @@ namespace CADHealthMonitor.Core.Reports
                 {
                     ["save a safe copy"]              = "安全なコピーをすぐに保存",
                     ["save backup"]                   = "バックアップを保存",
+                    ["restart the application every 4 hours"] = "4時間ごとに再起動",
                     ["restart the application"]       = "アプリケーションを再起動",
                     ["restart autocad"]               = "AutoCADを再起動",
                     ["restart revit"]                 = "Revitを再起動",
@@ -156,7 +157,6 @@ namespace CADHealthMonitor.Core.Reports
                     ["save regularly"]                = "定期的に保存",
                     ["save your work every"]          = "30分ごとに作業を保存",
                     ["check data integrity"]          = "データ整合性を確認",
-                    ["restart every 4 hours"]         = "4時間ごとに再起動",
                     ["update drivers"]                = "ドライバーを更新",
                     ["check for updates"]             = "アップデートを確認",
                     ["reduce complexity"]             = "複雑さを軽減",

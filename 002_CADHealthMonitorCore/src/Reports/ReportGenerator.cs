@@ -426,10 +426,10 @@ namespace CADHealthMonitor.Core.Reports
                     // The English title is added as a subtitle only when the language isn't
                     // English and the localized title actually differs from it. This avoids
                     // showing the same line twice.
-                    if (lang == "en" || action.Title == action.TitleEn)
-                        sb.AppendLine($"<li><strong>{action.Title}</strong></li>");
+                    if (lang == "en" || action.DisplayTitle == action.TitleEn)
+                        sb.AppendLine($"<li><strong>{action.DisplayTitle}</strong></li>");
                     else
-                        sb.AppendLine($"<li><strong>{action.Title}</strong><br/><small>{action.TitleEn}</small></li>");
+                        sb.AppendLine($"<li><strong>{action.DisplayTitle}</strong><br/><small>{action.TitleEn}</small></li>");
                 }
                 sb.AppendLine("</ul></div>");
             }
@@ -439,10 +439,10 @@ namespace CADHealthMonitor.Core.Reports
                 sb.AppendLine($"<div class='actions-group preventive'><h4>🟡 {T("later", lang)}</h4><ul>");
                 foreach (var action in report.PreventiveActions.Take(5))
                 {
-                    if (lang == "en" || action.Title == action.TitleEn)
-                        sb.AppendLine($"<li>{action.Title}</li>");
+                    if (lang == "en" || action.DisplayTitle == action.TitleEn)
+                        sb.AppendLine($"<li>{action.DisplayTitle}</li>");
                     else
-                        sb.AppendLine($"<li>{action.Title}<br/><small>{action.TitleEn}</small></li>");
+                        sb.AppendLine($"<li>{action.DisplayTitle}<br/><small>{action.TitleEn}</small></li>");
                 }
                 sb.AppendLine("</ul></div>");
             }

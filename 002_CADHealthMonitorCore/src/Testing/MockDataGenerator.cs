@@ -139,12 +139,12 @@ Session Start: {DateTime.Now.AddHours(-8):yyyy-MM-dd HH:mm:ss}
 Crash Event Report - Revit 2025
 Date: {DateTime.Now.AddHours(-1):yyyy-MM-dd HH:mm:ss}
 Product: Revit 2025
-Error: FATAL ERROR — Unhandled Exception
+Error Type: FATAL ERROR — Unhandled Exception
 Module: RevitCore.dll
 Offset: 0x0045A3B2
 Memory Usage: 7.6 GB / 7.9 GB (96%)
 GPU: Intel(R) UHD Graphics 620
-Description: Application terminated unexpectedly during rendering operation
+Error Description: Application terminated unexpectedly during rendering operation
 Crash dump written to: CrashDump_Revit_001.dmp
 "
         };
@@ -206,10 +206,10 @@ Date: {DateTime.Now.AddHours(-2):yyyy-MM-dd HH:mm:ss}
 Crash Event Report - Civil 3D 2025
 Date: {DateTime.Now.AddHours(-4):yyyy-MM-dd HH:mm:ss}
 Product: AutoCAD Civil 3D 2025
-Error: Access Violation
+Error Type: Access Violation
 Module: AeccDbMgd.dll  
 Memory Usage: 7.1 GB / 7.9 GB (90%)
-Description: crash during corridor model rebuild operation
+Error Description: crash during corridor model rebuild operation
 "
         };
     }

@@ -296,6 +296,21 @@ namespace CADHealthMonitor.Core.TextAnalysis
         };
 
         /// <summary>
+        /// The extended keywords (dialect phrases and slang) join the built-in list, after it.
+        /// </summary>
+        static TextAnalyzer()
+        {
+            Keywords.AddRange(ExtendedKeywords.GetAll().Select(k => new KeywordDefinition
+            {
+                Patterns = k.Patterns,
+                PatternsEn = k.PatternsEn,
+                Category = k.Category,
+                Weight = k.Weight,
+                LogIndicators = k.LogIndicators
+            }));
+        }
+
+        /// <summary>
         /// تحليل وصف المستخدم واستخلاص الكلمات المفتاحية
         /// </summary>
         public UserDescription? AnalyzeUserInput(string userText)
