@@ -123,9 +123,11 @@ public static class CheckTranslations
 
     public static string? GetMessage(CADHealthMonitor.Core.Diagnostics.SystemCheck chk, string lang)
     {
-        // A null check, or a check with no Details dictionary, yields null for every language, so
+        // A null check, a check with no Details dictionary, or one that was skipped or could not
+        // run (the builders below only tell its results apart) yields null for every language, so
         // the caller falls back to English. Below this line, d is never null.
-        if (chk?.Details == null) return null;
+        if (chk?.Details == null || chk.Status is CADHealthMonitor.Core.Diagnostics.CheckStatus.Skipped
+                or CADHealthMonitor.Core.Diagnostics.CheckStatus.Error) return null;
         var d = chk.Details;
 
         // The message builders receive only what each one reads. SYS-001 also gets the severity,
