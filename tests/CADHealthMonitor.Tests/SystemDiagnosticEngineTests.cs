@@ -95,6 +95,8 @@ public class SystemDiagnosticEngineTests : IDisposable
         var temp = result.Checks.Single(c => c.Id == "SYS-009");
         Assert.Equal((CheckStatus.Error, 0), (temp.Status, temp.RiskPoints));
         Assert.Contains("could not run", temp.MessageEn);
+        SystemCheck.CurrentLanguage = "de";
+        Assert.Equal(temp.MessageEn, temp.DisplayMessage);
         Assert.Equal(14, result.Checks.Count);
         Assert.Equal(CheckStatus.Passed, result.Checks.Single(c => c.Id == "SYS-014").Status);
     }
