@@ -56,21 +56,26 @@ public class ProductDetectionTests : IDisposable
     public async Task MonitorAlertsOnRecentFatalErrorOnly()
     {
         var log = Path.Combine(CreateRevitLogFolder(), "session.log");
-        using var monitor = new BackgroundMonitor();
-        var alerts = new List<MonitorAlertEventArgs>();
-        monitor.AlertRaised += (_, e) => alerts.Add(e);
 
         File.WriteAllText(log, "[INFO] Model opened\n[INFO] Saved\n");
-        var clean = await monitor.CheckNowAsync();
+        var (clean, cleanAlerts) = await CheckOnce();
         Assert.True(clean.Success);
         Assert.Equal(1, clean.ProductsChecked);
-        Assert.Empty(alerts);
+        Assert.Empty(cleanAlerts);
 
         File.WriteAllText(log, "[INFO] Model opened\n[ERROR] FATAL ERROR: Revit has encountered a serious error\n");
-        var result = await monitor.CheckNowAsync();
+        var (result, alerts) = await CheckOnce();
         Assert.True(result.HasAlerts);
         var alert = Assert.Single(alerts);
         Assert.Equal("Critical", alert.Severity);
         Assert.Contains("FATAL ERROR", alert.Detail);
+    }
+
+    private static async Task<(MonitorCheckResult, List<MonitorAlertEventArgs>)> CheckOnce()
+    {
+        using var monitor = new BackgroundMonitor();
+        var alerts = new List<MonitorAlertEventArgs>();
+        monitor.AlertRaised += (_, e) => alerts.Add(e);
+        return (await monitor.CheckNowAsync(), alerts);
     }
 }
