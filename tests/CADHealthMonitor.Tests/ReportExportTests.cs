@@ -1,60 +1,113 @@
+using System.Text.Json;
 using CADHealthMonitor.Core.Diagnostics;
 using CADHealthMonitor.Core.Models;
 using CADHealthMonitor.Core.Reports;
+using CADHealthMonitor.Core.Testing;
+using ClosedXML.Excel;
 using PdfSharpCore.Pdf.IO;
 
 namespace CADHealthMonitor.Tests;
 
+/// <summary>
+/// The five export formats, through the generators as the main window's export calls them, on
+/// reports of demo products analysed in German.
+/// </summary>
 public class ReportExportTests : IDisposable
 {
     private readonly TempDir _dir = new();
+    private readonly List<InstalledProduct> _demo = MockDataGenerator.GenerateMockProducts();
 
-    public void Dispose() => _dir.Dispose();
-
-    /// <summary>A report built by hand with the given number of detected issues.</summary>
-    private static DiagnosticReport Report(int issues) => new()
+    public void Dispose()
     {
-        ReportId = "RPT-TEST-0001",
-        GeneratedAt = new DateTime(2025, 3, 1, 10, 30, 0),
-        Language = "en",
-        ProductInfo = new InstalledProduct { Product = AutodeskProduct.AutoCAD, ProductName = "AutoCAD", Version = "2025" },
-        HealthSummary = new HealthSummary { HealthScore = 58, Status = HealthStatus.Warning },
-        DetectedIssues = Enumerable.Range(1, issues).Select(i => new DetectedIssue
-        {
-            ProblemId = $"TEST_MEMORY_{i}",
-            Problem = new Problem { Id = $"TEST_MEMORY_{i}", Product = "AutoCAD", Severity = "High", Category = "Memory" },
-            Severity = Severity.High,
-            Translation = new ProblemTranslation { Title = $"نفاد الذاكرة {i}", Description = "نفدت ذاكرة البرنامج أثناء إعادة توليد الرسم." },
-            TranslationEn = new ProblemTranslation { Title = $"Out of memory {i}", Description = "The program ran out of memory while regenerating a large drawing with many external references." }
-        }).ToList(),
-        ImmediateActions = { new ActionItem { Title = "احفظ نسخة آمنة فوراً", TitleEn = "Save a safe copy immediately" } },
-        PreventiveActions = { new ActionItem { Title = "أغلق البرامج الأخرى", TitleEn = "Close other programs" } },
-        SystemDiagnostics = new SystemDiagnosticResult
-        {
-            Checks =
-            {
-                new SystemCheck { Id = "SYS-001", Name = "الذاكرة", NameEn = "Free memory", Status = CheckStatus.Warning, Severity = CheckSeverity.High,
-                    Message = "الذاكرة منخفضة", MessageEn = "Only 2 GB of memory is free", FixSuggestion = "أغلق البرامج", FixSuggestionEn = "Close other programs" },
-                new SystemCheck { Id = "SYS-002", Name = "القرص", NameEn = "Disk space", Status = CheckStatus.Passed, Severity = CheckSeverity.Low,
-                    Message = "المساحة كافية", MessageEn = "Enough disk space" }
-            },
-            Summary = new SystemDiagnosticSummary { TotalChecks = 2, PassedCount = 1, WarningCount = 1 }
-        }
-    };
+        MockDataGenerator.CleanUp();
+        AppLanguage.Current = "ar";
+        _dir.Dispose();
+    }
 
-    private int PdfPages(DiagnosticReport report)
+    private async Task<DiagnosticReport> Analyse(string product = "Revit 2025", string lang = "de")
     {
-        string path = Path.Combine(_dir.Path, "report.pdf");
-        new PdfReportGenerator().SavePdfReport(report, path, "en");
-        Assert.StartsWith("%PDF", File.ReadAllText(path));
-        return PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount;
+        var engine = new DiagnosticEngine(lang);
+        await engine.InitializeAsync();
+        var report = await engine.RunAnalysisAsync(_demo.Single(p => p.DisplayName == product), "Revit stürzt ab");
+        // As the export does: the report and the app follow the language shown.
+        report.Language = AppLanguage.Current = lang;
+        return report;
+    }
+
+    private string Save(DiagnosticReport report, ReportFormat format)
+    {
+        var path = Path.Combine(_dir.Path, $"report.{format}");
+        new ReportGenerator().SaveReport(report, path, format);
+        return File.ReadAllText(path);
     }
 
     [Fact]
-    public void PdfOpensAndRunsToMorePagesForManyIssues()
+    public async Task HtmlHoldsProductScoreAndIssuesInTheShownLanguage()
     {
-        int few = PdfPages(Report(1));
-        Assert.True(few >= 1);
-        Assert.True(PdfPages(Report(12)) > few);
+        var report = await Analyse();
+        var html = Save(report, ReportFormat.Html);
+
+        Assert.Contains("Revit", html);
+        Assert.Contains(report.HealthSummary.HealthScore.ToString(), html);
+        Assert.Contains(report.DetectedIssues[0].Translation!.Title, html);
+        Assert.Contains("<strong>Neu starten</strong>", html);
+
+        report.Language = AppLanguage.Current = "es";
+        Assert.Contains("<strong>Reiniciar</strong>", Save(report, ReportFormat.Html));
+    }
+
+    [Fact]
+    public async Task TextHoldsProductScoreAndIssues()
+    {
+        var report = await Analyse();
+        var text = Save(report, ReportFormat.Text);
+
+        Assert.Contains("Revit", text);
+        Assert.Contains(report.HealthSummary.HealthScore.ToString(), text);
+        Assert.Contains(report.DetectedIssues[0].Translation!.Title, text);
+    }
+
+    [Fact]
+    public async Task JsonParsesBackToTheSameReport()
+    {
+        var report = await Analyse();
+        using var json = JsonDocument.Parse(Save(report, ReportFormat.Json));
+
+        Assert.Equal(report.ReportId, json.RootElement.GetProperty("ReportId").GetString());
+        Assert.Equal(report.DetectedIssues.Count, json.RootElement.GetProperty("DetectedIssues").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task WorkbookHoldsScoreAndIssues()
+    {
+        var report = await Analyse();
+        var path = Path.Combine(_dir.Path, "report.xlsx");
+        new ExcelReportGenerator().SaveExcelReport(report, path);
+
+        using var workbook = new XLWorkbook(path);
+        var cells = workbook.Worksheets.SelectMany(w => w.CellsUsed()).Select(c => c.GetFormattedString()).ToList();
+        Assert.Contains(cells, c => c.Contains(report.HealthSummary.HealthScore.ToString()));
+        Assert.Contains(cells, c => c.Contains(report.DetectedIssues[0].ProblemId) || c.Contains(report.DetectedIssues[0].Translation!.Title));
+        Assert.Contains("Alle 4 Stunden neu starten", cells);
+    }
+
+    [Fact]
+    public async Task PdfOpensAndRunsToMorePagesForLongerIssues()
+    {
+        int Pages(DiagnosticReport report, string lang)
+        {
+            var path = Path.Combine(_dir.Path, "report.pdf");
+            new PdfReportGenerator().SavePdfReport(report, path, lang);
+            Assert.StartsWith("%PDF", File.ReadAllText(path));
+            return PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount;
+        }
+
+        Assert.True(Pages(await Analyse(), "de") >= 1);
+
+        var report = await Analyse(lang: "en");
+        var pages = Pages(report, "en");
+        foreach (var issue in report.DetectedIssues)
+            issue.TranslationEn!.Description = string.Concat(Enumerable.Repeat(issue.TranslationEn.Description + " ", 12));
+        Assert.True(Pages(report, "en") > pages);
     }
 }
