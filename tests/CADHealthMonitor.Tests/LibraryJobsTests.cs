@@ -1,6 +1,8 @@
 using System.Text.Json;
 using CADHealthMonitor.Core;
+using System.Text.Json.Nodes;
 using CADHealthMonitor.Core.Fixes;
+using CADHealthMonitor.Core.KnowledgeBase;
 using CADHealthMonitor.Core.Models;
 using CADHealthMonitor.Core.Reports;
 
@@ -149,5 +151,30 @@ public class LibraryJobsTests : IDisposable
         Assert.True(result.Success);
         Assert.False(File.Exists(oldFile));
         Assert.True(File.Exists(newFile));
+    }
+
+    [Fact]
+    public void TranslationValidatorReportsAMissingTranslationAndWritesItsTemplate()
+    {
+        var data = Path.Combine(_appData.Path, "Data");
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Data"), "*.json", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(data, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "Data"), file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        var es = Path.Combine(data, "Locales", "es.json");
+        var locale = JsonNode.Parse(File.ReadAllText(es))!;
+        locale["translations"]!.AsObject().Remove("RVT-002");
+        File.WriteAllText(es, locale.ToJsonString());
+
+        var validator = new TranslationValidator(data);
+        var report = validator.Validate();
+        Assert.Equal(new[] { "RVT-002" }, report.Languages["es"].MissingProblemTranslations);
+        Assert.Empty(report.Languages["de"].MissingProblemTranslations);
+
+        var template = validator.GenerateTranslationTemplate("es", Path.Combine(_appData.Path, "template_es.json"));
+        Assert.NotNull(JsonNode.Parse(File.ReadAllText(template!))!["translations"]!["RVT-002"]);
+        Assert.Null(validator.GenerateTranslationTemplate("de", Path.Combine(_appData.Path, "template_de.json")));
     }
 }
