@@ -1,9 +1,12 @@
 // Stand-in for the QuestPDF layout library, which is not served here: a small element tree that
 // measures itself, splits across pages where it overflows, and draws through PdfSharpCore with the
-// machine's DejaVu Sans (glyphs that font lacks, such as Japanese, show as empty boxes).
+// machine's DejaVu Sans, and another installed font for words it has no glyphs for (such as Japanese).
+using System.Text;
 using System.Text.RegularExpressions;
 using PdfSharpCore.Drawing;
 using PdfSharpCore.Pdf;
+using SixLabors.Fonts;
+using SixLabors.Fonts.Unicode;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 
@@ -16,16 +19,29 @@ internal sealed class Ctx
     internal float TextSize;
     internal bool RightToLeft;
     internal int PageNumber = 1, TotalPages = 1;
-    private readonly Dictionary<(double, bool, bool), XFont> _fonts = new();
+    private readonly Dictionary<(double, bool, bool, string), XFont> _fonts = new();
+    private readonly Dictionary<string, string> _families = new();
 
-    internal XFont Font(double size, bool bold, bool italic)
+    internal XFont Font(double size, bool bold, bool italic, string family = "DejaVu Sans")
     {
-        if (!_fonts.TryGetValue((size, bold, italic), out var font))
+        if (!_fonts.TryGetValue((size, bold, italic, family), out var font))
         {
             var style = (bold ? XFontStyle.Bold : XFontStyle.Regular) | (italic ? XFontStyle.Italic : XFontStyle.Regular);
-            _fonts[(size, bold, italic)] = font = new XFont("DejaVu Sans", size, style, new XPdfFontOptions(PdfFontEncoding.Unicode));
+            _fonts[(size, bold, italic, family)] = font = new XFont(family, size, style, new XPdfFontOptions(PdfFontEncoding.Unicode));
         }
         return font;
+    }
+
+    /// <summary>DejaVu Sans, or the first installed family by name that has the glyphs it lacks for <paramref name="word"/>.</summary>
+    internal string Family(string word)
+    {
+        if (_families.TryGetValue(word, out var family)) return family;
+        static bool Has(FontFamily f, char ch) =>
+            f.CreateFont(1).TryGetGlyphs(new CodePoint(ch), out var glyphs) && glyphs.All(g => g.GlyphMetrics.GlyphType != GlyphType.Fallback);
+        var missing = word.Where(ch => !char.IsWhiteSpace(ch) && !Has(SystemFonts.Get("DejaVu Sans"), ch)).ToList();
+        family = missing.Count == 0 ? "DejaVu Sans"
+            : SystemFonts.Families.OrderBy(f => f.Name).Where(f => missing.All(ch => Has(f, ch))).Select(f => f.Name).FirstOrDefault() ?? "DejaVu Sans";
+        return _families[word] = family;
     }
 
     internal static XSolidBrush Brush(string? hex) =>
@@ -274,17 +290,16 @@ internal sealed class Text : Element
         foreach (var span in Spans)
         {
             var font = c.Font(span.Size ?? c.TextSize, span.Bold, span.Italic);
-            // DejaVu Sans has no oblique Arabic, so Arabic words stay upright.
-            var upright = c.Font(span.Size ?? c.TextSize, span.Bold, false);
             Fit(lines[^1], font);
-            foreach (var piece in Regex.Split(span.Value(c), "( )"))
+            foreach (var piece in Regex.Split(Shape(span.Value(c)), "( )"))
             {
                 var word = piece;
                 while (word.Length > 0)
                 {
                     var line = lines[^1];
                     if (word == " " && line.Words.Count == 0) break;
-                    var f = span.Italic && word.Any(IsArabic) ? upright : font;
+                    // DejaVu Sans has no oblique Arabic, so Arabic words stay upright.
+                    var f = c.Font(span.Size ?? c.TextSize, span.Bold, span.Italic && !word.Any(IsArabic), c.Family(word));
                     double w = c.G.MeasureString(word, f).Width;
                     if (word != " " && line.Words.Count > 0 && line.Width + w > width)
                     {
@@ -294,8 +309,8 @@ internal sealed class Text : Element
                             line.Words.RemoveAt(line.Words.Count - 1);
                         }
                         lines.Add(line = new TextLine());
-                        Fit(line, font);
                     }
+                    Fit(line, f);
                     int n = word.Length;
                     while (n > 1 && line.Width + w > width) w = c.G.MeasureString(word[..--n], f).Width;
                     line.Words.Add((word[..n], f, span, w));
@@ -327,24 +342,76 @@ internal sealed class Text : Element
             // Words run along the page direction, from its starting edge; runs of the other
             // direction are turned round.
             double x = c.RightToLeft ? r.Right : r.X;
-            foreach (var word in Order(line, c.RightToLeft))
+            foreach (var (word, dir) in Order(line, c.RightToLeft))
             {
                 if (c.RightToLeft) x -= word.Width;
-                if (word.Text != " ") c.G.DrawString(word.Text, word.Font, Ctx.Brush(word.Span.Color), x, y + line.Ascent);
+                if (word.Text != " ") c.G.DrawString(dir < 0 ? Visual(word.Text) : word.Text, word.Font, Ctx.Brush(word.Span.Color), x, y + line.Ascent);
                 if (!c.RightToLeft) x += word.Width;
             }
             y += line.Height;
         }
     }
 
-    private static bool IsArabic(char ch) => ch >= '\u0600' && ch <= '\u06FF';
+    private static bool IsArabic(char ch) => ch is >= '\u0600' and <= '\u06FF' or >= '\uFE70' and <= '\uFEFC';
+
+    // How many presentation forms (isolated, final, initial, medial) each letter from U+0621 to
+    // U+064A has, in the order of U+FE80 onwards; the tatweel joins on both sides and keeps its form.
+    private const string FormCounts = "12222424244444222244444444000000" + "4444444224";
+
+    private static int Forms(char ch) =>
+        ch == '\u0640' ? 4 : ch is >= '\u0621' and <= '\u064A' ? FormCounts[ch - 0x621] - '0' : 0;
+
+    /// <summary>The letter next to <paramref name="i"/> in direction <paramref name="step"/>, past marks such as harakat.</summary>
+    private static char Neighbour(string text, int i, int step)
+    {
+        for (i += step; i >= 0 && i < text.Length; i += step)
+            if (char.GetUnicodeCategory(text[i]) != System.Globalization.UnicodeCategory.NonSpacingMark) return text[i];
+        return ' ';
+    }
+
+    /// <summary>
+    /// Arabic letters in their joined forms: final when the letter before joins forward, initial
+    /// when the letter after joins back, medial for both; lam before alef becomes their ligature.
+    /// The text keeps its reading order.
+    /// </summary>
+    private static string Shape(string text)
+    {
+        var shaped = new StringBuilder(text.Length);
+        for (int i = 0; i < text.Length; i++)
+        {
+            char ch = text[i];
+            int forms = Forms(ch), alef = ch == '\u0644' && i + 1 < text.Length ? "\u0622\u0623\u0625\u0627".IndexOf(text[i + 1]) : -1;
+            bool joinsBefore = forms > 1 && Forms(Neighbour(text, i, -1)) == 4;
+            if (alef >= 0)
+            {
+                shaped.Append((char)(0xFEF5 + 2 * alef + (joinsBefore ? 1 : 0)));
+                i++;
+            }
+            else if (forms == 0 || ch == '\u0640') shaped.Append(ch);
+            else
+            {
+                bool joinsAfter = forms == 4 && Forms(Neighbour(text, i, 1)) > 1;
+                shaped.Append((char)(0xFE80 + FormCounts[..(ch - 0x621)].Sum(n => n - '0') + (joinsBefore ? 1 : 0) + (joinsAfter ? 2 : 0)));
+            }
+        }
+        return shaped.ToString();
+    }
+
+    /// <summary>
+    /// A word that runs right to left in drawing order: its letters and signs turned round
+    /// (brackets mirrored, marks drawn before their letter so they fall on it), while runs of
+    /// Latin letters, digits and their signs keep reading left to right.
+    /// </summary>
+    private static string Visual(string word) =>
+        string.Concat(Regex.Split(word, @"([\x21-\x7E-[()\[\]{}<>]]+)").Reverse().Select((piece, i) =>
+            i % 2 == 1 ? piece : string.Concat(piece.Reverse().Select(ch => "()[]{}<>".IndexOf(ch) is var k and >= 0 ? ")(][}{><"[k] : ch))));
 
     /// <summary>
     /// A small part of the bidirectional rules, word by word: Arabic words run right to left and
     /// other letters left to right; numbers follow the letters before them, and spaces and signs
     /// between words of one direction take it (the page's direction otherwise).
     /// </summary>
-    private static IEnumerable<(string Text, XFont Font, Span Span, double Width)> Order(TextLine line, bool rightToLeft)
+    private static IEnumerable<((string Text, XFont Font, Span Span, double Width) Word, int Dir)> Order(TextLine line, bool rightToLeft)
     {
         int page = rightToLeft ? -1 : 1, before = page, n = line.Words.Count;
         var dir = new int[n];
@@ -367,7 +434,7 @@ internal sealed class Text : Element
             for (j = i; j < n && dir[j] != page; j++) { }
             Array.Reverse(order, i, j - i);
         }
-        return order.Select(i => line.Words[i]);
+        return order.Select(i => (line.Words[i], dir[i]));
     }
 }
 
@@ -415,6 +482,9 @@ internal sealed class PdfDocumentModel : IDocument, IDocumentContainer
             c.PageNumber = i + 1;
             c.TextSize = page.TextSize;
             c.RightToLeft = page.RightToLeft;
+            // PdfSharpCore leaves the hamza of composed letters (أ إ ؤ ئ) out of the embedded font
+            // unless the hamza is drawn itself: draw it once, off the page, in both weights.
+            if (i == 0) foreach (var bold in new[] { false, true }) g.DrawString("\u0654", c.Font(10, bold, false), XBrushes.Transparent, -100, -100);
             double m = page.MarginValue, width = page.PageSize.Width - 2 * m, bottom = page.PageSize.Height - m;
             page.HeaderSlot.Draw(c, new XRect(m, m, width, header));
             content.Draw(c, new XRect(m, m + header, width, bottom - footer - m - header));

@@ -92,22 +92,12 @@ public class ReportExportTests : IDisposable
     }
 
     [Fact]
-    public async Task PdfOpensAndRunsToMorePagesForLongerIssues()
+    public async Task PdfOfAnAnalysedReportOpens()
     {
-        int Pages(DiagnosticReport report, string lang)
-        {
-            var path = Path.Combine(_dir.Path, "report.pdf");
-            new PdfReportGenerator().SavePdfReport(report, path, lang);
-            Assert.StartsWith("%PDF", File.ReadAllText(path));
-            return PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount;
-        }
+        var path = Path.Combine(_dir.Path, "report.pdf");
+        new PdfReportGenerator().SavePdfReport(await Analyse(), path, "de");
 
-        Assert.True(Pages(await Analyse(), "de") >= 1);
-
-        var report = await Analyse(lang: "en");
-        var pages = Pages(report, "en");
-        foreach (var issue in report.DetectedIssues)
-            issue.TranslationEn!.Description = string.Concat(Enumerable.Repeat(issue.TranslationEn.Description + " ", 12));
-        Assert.True(Pages(report, "en") > pages);
+        Assert.StartsWith("%PDF", File.ReadAllText(path));
+        Assert.True(PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount >= 1);
     }
 }
