@@ -14,6 +14,8 @@ namespace CADHealthMonitor.App
         {
             base.OnStartup(e);
             CrashReportCollector.Initialize();
+            // Every unhandled exception on the window's thread leaves a crash report; it stays unhandled.
+            DispatcherUnhandledException += (_, args) => CrashReportCollector.CaptureCrashReport(args.Exception, "DispatcherUnhandledException");
 
             var license = new LicenseManager();
             if (!license.Check().IsValid && new LicenseWindow(license).ShowDialog() != true)

@@ -422,6 +422,7 @@ namespace CADHealthMonitor.App.ViewModels
             {
                 SetProperty(ref _isAnalyzing, value);
                 (CancelAnalysisCommand as RelayCommand)?.RaiseCanExecuteChanged();
+                (StartAnalysisCommand as RelayCommand)?.RaiseCanExecuteChanged();
             }
         }
 
@@ -453,8 +454,7 @@ namespace CADHealthMonitor.App.ViewModels
         }
 
         /// <summary>
-        /// This is not raised when IsAnalyzing changes. Only the StartAnalysis command's CanExecute
-        /// is refreshed from SelectedProduct.
+        /// The StartAnalysis command's CanExecute is refreshed from SelectedProduct and IsAnalyzing.
         /// </summary>
         public bool CanStartAnalysis => SelectedProduct != null && !IsAnalyzing;
 
@@ -1099,6 +1099,8 @@ namespace CADHealthMonitor.App.ViewModels
                 // exceptions reach the error dialog.
                 var updater = new KnowledgeBaseUpdater();
                 var result = updater.InstallUpdate(filePath);
+                // The next analysis uses the installed problems.
+                if (result.Success) _ = _engine.InitializeAsync();
 
                 MessageBox.Show(result.Message,
                     result.Success ? "تم التحديث" : "فشل التحديث",

@@ -92,6 +92,22 @@ public class ReportExportTests : IDisposable
     }
 
     [Fact]
+    public async Task WorkbookOfAFailedAnalysisOpens()
+    {
+        var engine = new DiagnosticEngine("en");
+        await engine.InitializeAsync();
+        engine.ProgressChanged += (_, e) => { if (e.PercentComplete == 90) throw new IOException("disk gone"); };
+        var report = await engine.RunAnalysisAsync(_demo.Single(p => p.DisplayName == "Revit 2025"));
+        var path = Path.Combine(_dir.Path, "failed.xlsx");
+
+        new ExcelReportGenerator().SaveExcelReport(report, path);
+
+        Assert.Null(report.Confidence);
+        using var workbook = new XLWorkbook(path);
+        Assert.Contains(workbook.Worksheets.SelectMany(w => w.CellsUsed()), c => c.GetFormattedString().Contains("ANALYSIS-ERROR"));
+    }
+
+    [Fact]
     public async Task PdfOfAnAnalysedReportOpens()
     {
         var path = Path.Combine(_dir.Path, "report.pdf");

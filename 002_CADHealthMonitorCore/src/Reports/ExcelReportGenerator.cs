@@ -454,31 +454,34 @@ public class ExcelReportGenerator
         StyleHealthScore(sheet.Cell(row, 2), report.HealthSummary.Status);
         row += 2;
 
-        sheet.Cell(row, 1).Value = T("confidence_level");
-        sheet.Range(row, 1, row, 3).Merge();
-        sheet.Cell(row, 1).Style.Font.Bold = true;
-        row++;
-
-        sheet.Cell(row, 1).Value = T("percentage");
-        sheet.Cell(row, 2).Value = $"{report.Confidence.Score}%";
-        sheet.Cell(row, 2).Style.Font.Bold = true;
-        row++;
-
-        sheet.Cell(row, 1).Value = T("level");
-        sheet.Cell(row, 2).Value = GetConfidenceLevelText(report.Confidence.Level);
-        row++;
-
-        sheet.Cell(row, 1).Value = T("confidence_basis");
-        row++;
-        // Arabic uses Basis. Other languages use BasisEn when present, otherwise Basis.
-        var basisItems = _lang == "ar" ? report.Confidence.Basis : report.Confidence.BasisEn ?? report.Confidence.Basis;
-        foreach (var item in basisItems)
+        if (report.Confidence != null)
         {
-            sheet.Cell(row, 1).Value = "• " + item;
-            // Each basis item gets its own merged row across three columns, so long text is not
-            // cut off at column A.
+            sheet.Cell(row, 1).Value = T("confidence_level");
             sheet.Range(row, 1, row, 3).Merge();
+            sheet.Cell(row, 1).Style.Font.Bold = true;
             row++;
+
+            sheet.Cell(row, 1).Value = T("percentage");
+            sheet.Cell(row, 2).Value = $"{report.Confidence.Score}%";
+            sheet.Cell(row, 2).Style.Font.Bold = true;
+            row++;
+
+            sheet.Cell(row, 1).Value = T("level");
+            sheet.Cell(row, 2).Value = GetConfidenceLevelText(report.Confidence.Level);
+            row++;
+
+            sheet.Cell(row, 1).Value = T("confidence_basis");
+            row++;
+            // Arabic uses Basis. Other languages use BasisEn when present, otherwise Basis.
+            var basisItems = _lang == "ar" ? report.Confidence.Basis : report.Confidence.BasisEn ?? report.Confidence.Basis;
+            foreach (var item in basisItems)
+            {
+                sheet.Cell(row, 1).Value = "• " + item;
+                // Each basis item gets its own merged row across three columns, so long text is not
+                // cut off at column A.
+                sheet.Range(row, 1, row, 3).Merge();
+                row++;
+            }
         }
 
         sheet.Column(1).Width = 30;
