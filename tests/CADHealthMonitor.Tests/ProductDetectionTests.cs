@@ -1,5 +1,6 @@
 using CADHealthMonitor.Core;
 using CADHealthMonitor.Core.Detection;
+using CADHealthMonitor.Core.Diagnostics;
 using CADHealthMonitor.Core.Models;
 
 namespace CADHealthMonitor.Tests;
@@ -19,17 +20,30 @@ public class ProductDetectionTests : IDisposable
     }
 
     [Fact]
-    public void DetectsOnlyProductsWhoseLogFolderExists()
+    public async Task DetectsOnlyProductsWhoseLogFolderExistsAndReadsAllTheirFolders()
     {
         Assert.Empty(new ProductDetector().DetectInstalledProducts());
 
-        var folder = CreateRevitLogFolder();
+        var folder = Path.Combine(_appData.Path, @"Autodesk\AutoCAD");
+        var cer = Path.Combine(_appData.Path, @"Autodesk\CER");
+        Directory.CreateDirectory(folder);
+        Directory.CreateDirectory(cer);
         File.WriteAllText(Path.Combine(folder, "session.log"), "started");
+        File.WriteAllText(Path.Combine(cer, "CERLog_1.txt"), "Error Type: Access Violation\nError Description: crash in REGEN\n");
+        File.WriteAllText(Path.Combine(cer, "acad.dmp"), "MDMP");
 
-        var product = Assert.Single(new ProductDetector().DetectInstalledProducts());
-        Assert.Equal(AutodeskProduct.Revit, product.Product);
+        // Civil 3D and Inventor list the shared CER folder too; Revit has no folder here.
+        var detector = new ProductDetector();
+        var products = detector.DetectInstalledProducts();
+        Assert.Equal(new[] { AutodeskProduct.AutoCAD, AutodeskProduct.Civil3D, AutodeskProduct.Inventor }, products.Select(p => p.Product));
+        var product = products[0];
         Assert.Equal(folder, product.LogPath);
-        Assert.NotNull(product.LastUsed);
+        Assert.Equal(new[] { "CERLog_1.txt", "acad.dmp", "session.log" }, detector.GetLogFiles(product, 30).Select(l => l.FileName).Order(StringComparer.Ordinal));
+
+        var engine = new DiagnosticEngine("en");
+        await engine.InitializeAsync();
+        var report = await engine.RunAnalysisAsync(product);
+        Assert.Contains(report.DetectedIssues, i => i.ProblemId == "ACAD-005");
     }
 
     [Fact]

@@ -49,8 +49,7 @@ public class ProductDetector
                 Product = adapter.Product,
                 ProductName = adapter.Product == AutodeskProduct.Civil3D ? "Civil 3D" : adapter.Product.ToString(),
                 Version = logFolder == null ? "" : Regex.Match(Path.GetFileName(logFolder), @"20\d\d").Value,
-                LogPath = logFolder,
-                LastUsed = adapter.GetLogFiles(3650).FirstOrDefault()?.ModifiedDate
+                LogPath = logFolder
             };
 
             ReadUninstallEntry(product);
@@ -95,13 +94,15 @@ public class ProductDetector
     }
 
     /// <summary>
-    /// With a LogPath (a detected folder, demo mode or dropped files) the logs in that folder and
-    /// below are taken; otherwise the adapter's own search.
+    /// A detected product (its LogPath is the folder found here, or none) gets the adapter's own
+    /// search of all its folders; with a LogPath set elsewhere (demo mode or dropped files) the
+    /// logs in that folder and below are taken.
     /// </summary>
     public List<LogFile> GetLogFiles(InstalledProduct product, int daysBack)
     {
-        if (string.IsNullOrEmpty(product.LogPath))
-            return _adapters.First(a => a.Product == product.Product).GetLogFiles(daysBack);
+        var adapter = _adapters.First(a => a.Product == product.Product);
+        if (string.IsNullOrEmpty(product.LogPath) || product.LogPath == adapter.GetExistingLogFolder())
+            return adapter.GetLogFiles(daysBack);
 
         if (!Directory.Exists(product.LogPath))
             return new List<LogFile>();
