@@ -5,8 +5,8 @@ using Licensing;
 namespace CADHealthMonitor.App
 {
     /// <summary>
-    /// Start of the program: crash reports first, then the licence. The main window opens only
-    /// with a valid licence or running trial, or after a valid activation in the licence window.
+    /// Start of the program: crash reports first, then the license. The main window opens only
+    /// with a valid license or running trial, or after a valid activation in the license window.
     /// </summary>
     public partial class App : Application
     {

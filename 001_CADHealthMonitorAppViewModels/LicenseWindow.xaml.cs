@@ -4,7 +4,7 @@ using Licensing;
 namespace CADHealthMonitor.App
 {
     /// <summary>
-    /// Shown when there is no valid licence: the status, the machine id to send to the vendor,
+    /// Shown when there is no valid license: the status, the machine id to send to the vendor,
     /// and a key box. DialogResult is true only after a valid activation.
     /// </summary>
     public partial class LicenseWindow : Window

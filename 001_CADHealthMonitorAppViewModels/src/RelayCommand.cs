@@ -44,7 +44,5 @@ namespace CADHealthMonitor.App.ViewModels
         public bool CanExecute(object? parameter) => true;
 
         public void Execute(object? parameter) => _execute((T)parameter!);
-
-        public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 }

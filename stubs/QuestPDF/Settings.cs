@@ -6,6 +6,6 @@ namespace QuestPDF;
 
 public static class Settings
 {
-    /// <summary>Kept for the caller; the stand-in needs no licence.</summary>
+    /// <summary>Kept for the caller; the stand-in needs no license.</summary>
     public static LicenseType? License { get; set; }
 }

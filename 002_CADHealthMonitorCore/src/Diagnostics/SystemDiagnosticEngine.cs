@@ -84,11 +84,20 @@ public class SystemDiagnosticEngine
     {
         // The GC measures the machine's memory load only at a collection; a gen-0 one is cheap.
         var gc = GC.GetGCMemoryInfo();
-        if (gc.Index == 0) { GC.Collect(0); gc = GC.GetGCMemoryInfo(); }
+        if (gc.Index == 0)
+        {
+            GC.Collect(0);
+            gc = GC.GetGCMemoryInfo();
+        }
         var total = env.TotalRAM_GB;
         var avail = env.AvailableRAM_GB > 0 ? env.AvailableRAM_GB : Math.Round((gc.TotalAvailableMemoryBytes - gc.MemoryLoadBytes) / GB, 1);
         var used = total > 0 ? (int)Math.Round((total - avail) * 100 / total) : 0;
-        var (t, a, p) = (c.Details["TotalRAM_GB"] = F(total), c.Details["AvailableRAM_GB"] = F(avail), c.Details["UsedPercent"] = $"{used}%");
+        var t = F(total);
+        var a = F(avail);
+        var p = $"{used}%";
+        c.Details["TotalRAM_GB"] = t;
+        c.Details["AvailableRAM_GB"] = a;
+        c.Details["UsedPercent"] = p;
 
         if (used >= 90)
             Set(c, CheckStatus.Failed, CheckSeverity.Critical,
@@ -111,7 +120,8 @@ public class SystemDiagnosticEngine
     {
         // The collector measures the system drive, which only Windows has; elsewhere the root.
         var free = OperatingSystem.IsWindows() ? env.DiskFreeSpace_GB : Math.Round(new DriveInfo("/").AvailableFreeSpace / GB, 1);
-        var f = c.Details["SystemFreeGB"] = F(free);
+        var f = F(free);
+        c.Details["SystemFreeGB"] = f;
         const string fix = "احذف الملفات القديمة أو قم بتوسيع القرص", fixEn = "Delete old files or extend the disk";
 
         if (free < 10)
@@ -165,7 +175,8 @@ public class SystemDiagnosticEngine
             return;
         }
 
-        var ver = c.Details["FrameworkVersion"] = FrameworkReleases.FirstOrDefault(r => release >= r.Release).Version ?? "4.5";
+        var ver = FrameworkReleases.FirstOrDefault(r => release >= r.Release).Version ?? "4.5";
+        c.Details["FrameworkVersion"] = ver;
         if (release >= 528040)
             Set(c, CheckStatus.Passed, CheckSeverity.None, $".NET Framework {ver} ✓", $".NET Framework {ver} ✓");
         else
@@ -179,13 +190,14 @@ public class SystemDiagnosticEngine
         var lua = Convert.ToInt32(key?.GetValue("EnableLUA") ?? 1);
         var consent = Convert.ToInt32(key?.GetValue("ConsentPromptBehaviorAdmin") ?? 5);
         var secure = Convert.ToInt32(key?.GetValue("PromptOnSecureDesktop") ?? 1);
-        var level = c.Details["Level"] = lua == 0 ? "Disabled" : consent switch
+        var level = lua == 0 ? "Disabled" : consent switch
         {
             0 => "Never notify",
             2 => "Always notify",
             5 => secure == 0 ? "Notify without dimming" : "Default",
             _ => $"Custom ({consent})"
         };
+        c.Details["Level"] = level;
         const string fix = "فعّل UAC من إعدادات Windows > التحكم في حساب المستخدم", fixEn = "Enable UAC in Windows Settings > User Account Control";
 
         if (lua == 0)
@@ -244,7 +256,8 @@ public class SystemDiagnosticEngine
     private static void CheckTemp(SystemCheck c)
     {
         var mb = FolderSize(Path.GetTempPath()).Bytes / MB;
-        var s = c.Details["TotalTempSize_MB"] = F(mb);
+        var s = F(mb);
+        c.Details["TotalTempSize_MB"] = s;
 
         if (mb > 2048)
         {
@@ -262,7 +275,8 @@ public class SystemDiagnosticEngine
         // FreeVirtualMemory is the commit space still free (RAM plus page file), in KB.
         var os = Wmi("SELECT FreeVirtualMemory FROM Win32_OperatingSystem").FirstOrDefault() ?? throw new PlatformNotSupportedException();
         var avail = Math.Round(Convert.ToDouble(os["FreeVirtualMemory"]) * 1024 / GB, 1);
-        var a = c.Details["AvailPageFile_GB"] = F(avail);
+        var a = F(avail);
+        c.Details["AvailPageFile_GB"] = a;
 
         if (avail < 4)
             Set(c, CheckStatus.Warning, CheckSeverity.Medium, $"الذاكرة الافتراضية المتاحة منخفضة ({a} GB)", $"Low virtual memory available ({a} GB)",
@@ -274,8 +288,10 @@ public class SystemDiagnosticEngine
 
     private static void CheckGpu(SystemCheck c, SystemEnvironment env)
     {
-        var name = c.Details["GPUName"] = env.GPUName ?? throw new PlatformNotSupportedException();
-        var driver = c.Details["DriverVersion"] = env.GPUDriverVersion ?? "";
+        var name = env.GPUName ?? throw new PlatformNotSupportedException();
+        c.Details["GPUName"] = name;
+        var driver = env.GPUDriverVersion ?? "";
+        c.Details["DriverVersion"] = driver;
         var date = Wmi("SELECT Name, DriverDate FROM Win32_VideoController")
             .Where(o => o["Name"]?.ToString()?.Trim() == name).Select(o => o["DriverDate"]?.ToString()).FirstOrDefault(d => d != null);
         var driverDate = date != null ? ManagementDateTimeConverter.ToDateTime(date) : (DateTime?)null;
@@ -295,8 +311,10 @@ public class SystemDiagnosticEngine
     private static void CheckUptime(SystemCheck c)
     {
         var up = TimeSpan.FromMilliseconds(Environment.TickCount64);
-        var days = c.Details["UptimeDays"] = up.Days.ToString();
-        var text = c.Details["UptimeFormatted"] = $"{up.Days}d {up.Hours}h {up.Minutes}m";
+        var days = up.Days.ToString();
+        c.Details["UptimeDays"] = days;
+        var text = $"{up.Days}d {up.Hours}h {up.Minutes}m";
+        c.Details["UptimeFormatted"] = text;
         const string fix = "أعد تشغيل الجهاز لتحرير الموارد وتطبيق التحديثات", fixEn = "Restart the computer to free resources and apply updates";
 
         if (up.TotalDays > 7)
@@ -321,7 +339,8 @@ public class SystemDiagnosticEngine
         var autodesk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Autodesk");
         var dir = !Directory.Exists(autodesk) ? null : Directory.GetDirectories(autodesk, prefix + "20*")
             .Where(d => product != AutodeskProduct.Civil3D || Directory.Exists(Path.Combine(d, "C3D"))).Max();
-        var path = c.Details["InstallPath"] = dir ?? Path.Combine(autodesk, prefix + "20*");
+        var path = dir ?? Path.Combine(autodesk, prefix + "20*");
+        c.Details["InstallPath"] = path;
         c.Details["CriticalFilesChecked"] = files.Length.ToString();
         const string fix = "قم بتشغيل الإصلاح من لوحة التحكم > البرامج أو أعد التثبيت", fixEn = "Run a repair from Control Panel > Programs or reinstall";
 
@@ -352,7 +371,10 @@ public class SystemDiagnosticEngine
             bytes += b;
             count += n;
         }
-        var (size, files) = (c.Details["Size_MB"] = F(bytes / MB), c.Details["FileCount"] = count.ToString());
+        var size = F(bytes / MB);
+        var files = count.ToString();
+        c.Details["Size_MB"] = size;
+        c.Details["FileCount"] = files;
 
         if (bytes / MB > 1024)
             Set(c, CheckStatus.Warning, CheckSeverity.Low, $"مجلد إعدادات Autodesk كبير ({size} MB، {files} ملف) — قد يبطئ بدء التشغيل",
@@ -373,7 +395,11 @@ public class SystemDiagnosticEngine
         c.Severity = severity;
         c.Message = message;
         c.MessageEn = messageEn;
-        if (status != CheckStatus.Passed) (c.FixSuggestion, c.FixSuggestionEn) = (fix!, fixEn!);
+        if (status != CheckStatus.Passed)
+        {
+            c.FixSuggestion = fix!;
+            c.FixSuggestionEn = fixEn!;
+        }
         c.RiskPoints = status is CheckStatus.Warning or CheckStatus.Failed
             ? severity switch { CheckSeverity.Critical => 20, CheckSeverity.High => 12, CheckSeverity.Medium => 6, CheckSeverity.Low => 3, _ => 0 }
             : 0;

@@ -139,12 +139,12 @@ Session Start: {DateTime.Now.AddHours(-8):yyyy-MM-dd HH:mm:ss}
 Crash Event Report - Revit 2025
 Date: {DateTime.Now.AddHours(-1):yyyy-MM-dd HH:mm:ss}
 Product: Revit 2025
-Error Type: FATAL ERROR — Unhandled Exception
+Error: FATAL ERROR — Unhandled Exception
 Module: RevitCore.dll
 Offset: 0x0045A3B2
 Memory Usage: 7.6 GB / 7.9 GB (96%)
 GPU: Intel(R) UHD Graphics 620
-Error Description: Application terminated unexpectedly during rendering operation
+Description: Application terminated unexpectedly during rendering operation
 Crash dump written to: CrashDump_Revit_001.dmp
 "
         };
