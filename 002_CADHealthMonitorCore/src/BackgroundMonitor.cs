@@ -13,8 +13,8 @@ namespace CADHealthMonitor.Core
     public class BackgroundMonitor : IDisposable
     {
         /// <summary>
-        /// Created by Start and only paused by Stop, so a later Start reuses the flag check and
-        /// builds a new timer without disposing the old one's callbacks.
+        /// Created by Start and only paused by Stop; a later Start disposes it and builds a new
+        /// one.
         /// </summary>
         private System.Threading.Timer? _timer;
         private readonly ProductDetector _detector;
@@ -25,6 +25,16 @@ namespace CADHealthMonitor.Core
         /// look back one full interval instead.
         /// </summary>
         private DateTime _lastCheck;
+        /// <summary>
+        /// How far each log file has been read, so a later check reads only what was written
+        /// since.
+        /// </summary>
+        private readonly Dictionary<string, long> _readPositions = new();
+        /// <summary>
+        /// One check at a time: the timer's and CheckNowAsync's checks share _lastCheck and
+        /// _readPositions.
+        /// </summary>
+        private readonly object _checkLock = new();
 
         /// <summary>
         /// Event raised when critical issues are found
@@ -50,6 +60,7 @@ namespace CADHealthMonitor.Core
             if (_isRunning) return;
 
             _isRunning = true;
+            _timer?.Dispose();
             // The first tick fires one minute after Start, then every interval; an interval of 0
             // minutes makes the period zero, which the timer treats as a single-shot callback.
             _timer = new System.Threading.Timer(
@@ -111,9 +122,8 @@ namespace CADHealthMonitor.Core
         }
 
         /// <summary>
-        /// Runs on a pool thread from both the timer and CheckNowAsync, so two checks can overlap
-        /// and race on _lastCheck; AlertRaised is also raised from that pool thread, not the
-        /// caller's.
+        /// Runs on a pool thread from both the timer and CheckNowAsync, one check after the
+        /// other; AlertRaised is also raised from that pool thread, not the caller's.
         /// </summary>
         private MonitorCheckResult PerformCheck()
         {
@@ -125,6 +135,7 @@ namespace CADHealthMonitor.Core
                 NewErrorsFound = 0
             };
 
+            lock (_checkLock)
             try
             {
                 var products = _detector.DetectInstalledProducts();
@@ -143,8 +154,8 @@ namespace CADHealthMonitor.Core
                         : _lastCheck;
 
                     // Uses >= so a file modified exactly at the previous check time is rescanned
-                    // rather than missed; a whole changed file is rescanned, so lines already
-                    // reported can raise alerts again.
+                    // rather than missed; only what was written since the last read is scanned,
+                    // so lines already reported raise no alerts again.
                     foreach (var log in logs.Where(l => l.ModifiedDate >= sinceTime))
                     {
                         try
@@ -155,9 +166,14 @@ namespace CADHealthMonitor.Core
                                 System.IO.FileMode.Open,
                                 System.IO.FileAccess.Read,
                                 System.IO.FileShare.ReadWrite);
+                            // A file shorter than what was read of it was written anew: read it from
+                            // the start.
+                            if (_readPositions.TryGetValue(log.FilePath, out var position) && position <= fs.Length)
+                                fs.Seek(position, System.IO.SeekOrigin.Begin);
                             using var reader = new System.IO.StreamReader(fs);
 
                             var content = reader.ReadToEnd();
+                            _readPositions[log.FilePath] = fs.Position;
                             // Splitting on '\n' leaves a trailing '\r' on CRLF lines; Trim below
                             // removes it from the alert detail.
                             var lines = content.Split('\n');
@@ -203,8 +219,9 @@ namespace CADHealthMonitor.Core
                 }
 
                 // Set only after every product was scanned, so a check that throws midway scans
-                // the same window again next time.
-                _lastCheck = DateTime.Now;
+                // the same window again next time. It is the time this check began, so a file
+                // written while it ran is scanned next time.
+                _lastCheck = result.CheckTime;
                 result.Success = true;
             }
             catch (Exception ex)

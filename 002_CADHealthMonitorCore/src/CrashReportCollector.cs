@@ -148,7 +148,8 @@ namespace CADHealthMonitor.Core
                         Message = errorMessage
                     },
                     Context = context ?? "Unknown",
-                    System = CaptureSystemInfo()
+                    System = CaptureSystemInfo(),
+                    AdditionalData = new Dictionary<string, string> { ["Severity"] = severity }
                 };
 
                 var fileName = $"error_{report.Timestamp:yyyyMMdd_HHmmss}_{report.Id}.json";

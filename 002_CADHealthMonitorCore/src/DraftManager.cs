@@ -13,7 +13,7 @@ namespace CADHealthMonitor.Core
         private readonly string _draftFilePath;
         /// <summary>
         /// The callback runs on a pool thread while Update runs on the caller's, and there is no
-        /// lock; a save may see an older or newer draft.
+        /// lock; a save writes the draft it began with and leaves a newer one to be saved.
         /// </summary>
         private Timer? _autoSaveTimer;
         private string? _lastSavedContent;
@@ -117,17 +117,19 @@ namespace CADHealthMonitor.Core
         private void AutoSave()
         {
             // Nothing is written until Update has been called since the last successful save.
-            if (!_isDirty || _currentDraft == null) return;
+            var draft = _currentDraft;
+            if (!_isDirty || draft == null) return;
 
-            // Don't save empty drafts
-            if (string.IsNullOrWhiteSpace(_currentDraft.UserDescription))
+            // Don't save empty drafts; one emptied by the user removes the draft saved before.
+            if (string.IsNullOrWhiteSpace(draft.UserDescription))
             {
+                try { File.Delete(_draftFilePath); } catch { }
                 return;
             }
 
             try
             {
-                var json = JsonSerializer.Serialize(_currentDraft, new JsonSerializerOptions
+                var json = JsonSerializer.Serialize(draft, new JsonSerializerOptions
                 {
                     WriteIndented = true
                 });
@@ -140,7 +142,7 @@ namespace CADHealthMonitor.Core
 
                 File.WriteAllText(_draftFilePath, json);
                 _lastSavedContent = json;
-                _isDirty = false;
+                _isDirty = _currentDraft != draft;
             }
             catch { }
         }

@@ -31,6 +31,9 @@ public class ProductDetectionTests : IDisposable
         File.WriteAllText(Path.Combine(folder, "session.log"), "started");
         File.WriteAllText(Path.Combine(cer, "CERLog_1.txt"), "Error Type: Access Violation\nError Description: crash in REGEN\n");
         File.WriteAllText(Path.Combine(cer, "acad.dmp"), "MDMP");
+        var c3d = Path.Combine(_appData.Path, @"Autodesk\C3D");
+        Directory.CreateDirectory(c3d);
+        File.WriteAllText(Path.Combine(c3d, "c3d.log"), "FATAL ERROR: corridor rebuild\n");
 
         // Civil 3D and Inventor list the shared CER folder too; Revit has no folder here.
         var detector = new ProductDetector();
@@ -39,6 +42,8 @@ public class ProductDetectionTests : IDisposable
         var product = products[0];
         Assert.Equal(folder, product.LogPath);
         Assert.Equal(new[] { "CERLog_1.txt", "acad.dmp", "session.log" }, detector.GetLogFiles(product, 30).Select(l => l.FileName).Order(StringComparer.Ordinal));
+        // c3d.log matches both "*.log" and "c3d*.log" and is listed once.
+        Assert.Equal(new[] { "CERLog_1.txt", "c3d.log" }, detector.GetLogFiles(products[1], 30).Select(l => l.FileName).Order(StringComparer.Ordinal));
 
         var engine = new DiagnosticEngine("en");
         await engine.InitializeAsync();
@@ -67,29 +72,29 @@ public class ProductDetectionTests : IDisposable
     }
 
     [Fact]
-    public async Task MonitorAlertsOnRecentFatalErrorOnly()
+    public async Task MonitorAlertsOnNewFatalErrorsOnly()
     {
         var log = Path.Combine(CreateRevitLogFolder(), "session.log");
-
-        File.WriteAllText(log, "[INFO] Model opened\n[INFO] Saved\n");
-        var (clean, cleanAlerts) = await CheckOnce();
-        Assert.True(clean.Success);
-        Assert.Equal(1, clean.ProductsChecked);
-        Assert.Empty(cleanAlerts);
-
-        File.WriteAllText(log, "[INFO] Model opened\n[ERROR] FATAL ERROR: Revit has encountered a serious error\n");
-        var (result, alerts) = await CheckOnce();
-        Assert.True(result.HasAlerts);
-        var alert = Assert.Single(alerts);
-        Assert.Equal("Critical", alert.Severity);
-        Assert.Contains("FATAL ERROR", alert.Detail);
-    }
-
-    private static async Task<(MonitorCheckResult, List<MonitorAlertEventArgs>)> CheckOnce()
-    {
         using var monitor = new BackgroundMonitor();
         var alerts = new List<MonitorAlertEventArgs>();
         monitor.AlertRaised += (_, e) => alerts.Add(e);
-        return (await monitor.CheckNowAsync(), alerts);
+
+        File.WriteAllText(log, "[INFO] Model opened\n[INFO] Saved\n");
+        var clean = await monitor.CheckNowAsync();
+        Assert.True(clean.Success);
+        Assert.Equal(1, clean.ProductsChecked);
+        Assert.Empty(alerts);
+
+        foreach (var line in new[] { "[ERROR] FATAL ERROR: Revit has encountered a serious error", "Unhandled Exception: System.NullReferenceException" })
+        {
+            alerts.Clear();
+            File.AppendAllText(log, line + "\n");
+            // Stamped with the precise time: the file system's clock is coarser than DateTime.Now.
+            File.SetLastWriteTime(log, DateTime.Now);
+            Assert.True((await monitor.CheckNowAsync()).HasAlerts);
+            var alert = Assert.Single(alerts);
+            Assert.Equal("Critical", alert.Severity);
+            Assert.Equal(line, alert.Detail);
+        }
     }
 }

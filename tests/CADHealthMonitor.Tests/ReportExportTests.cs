@@ -53,6 +53,7 @@ public class ReportExportTests : IDisposable
         Assert.Contains("<strong>Neu starten</strong>", html);
 
         report.Language = AppLanguage.Current = "es";
+        report.SystemDiagnostics!.Summary = null;
         Assert.Contains("<strong>Reiniciar</strong>", Save(report, ReportFormat.Html));
     }
 
@@ -65,6 +66,9 @@ public class ReportExportTests : IDisposable
         Assert.Contains("Revit", text);
         Assert.Contains(report.HealthSummary.HealthScore.ToString(), text);
         Assert.Contains(report.DetectedIssues[0].Translation!.Title, text);
+
+        report.SystemDiagnostics!.Summary = null;
+        Assert.Contains(report.DetectedIssues[0].Translation!.Title, Save(report, ReportFormat.Text));
     }
 
     [Fact]
@@ -110,10 +114,16 @@ public class ReportExportTests : IDisposable
     [Fact]
     public async Task PdfOfAnAnalysedReportOpens()
     {
-        var path = Path.Combine(_dir.Path, "report.pdf");
-        new PdfReportGenerator().SavePdfReport(await Analyse(), path, "de");
+        var report = await Analyse();
+        foreach (var summary in new[] { report.SystemDiagnostics!.Summary, null })
+        {
+            // A report with checks and no summary still draws.
+            report.SystemDiagnostics.Summary = summary;
+            var path = Path.Combine(_dir.Path, "report.pdf");
+            new PdfReportGenerator().SavePdfReport(report, path, "de");
 
-        Assert.StartsWith("%PDF", File.ReadAllText(path));
-        Assert.True(PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount >= 1);
+            Assert.StartsWith("%PDF", File.ReadAllText(path));
+            Assert.True(PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount >= 1);
+        }
     }
 }

@@ -92,7 +92,7 @@ public class InventorAdapter : ProductAdapterBase
                     entries.Add(new LogEntry
                     {
                         Timestamp = logFile.ModifiedDate,
-                        Level = line.Contains("Exception") ? "Critical" : "High",
+                        Level = line.Contains("Exception", StringComparison.OrdinalIgnoreCase) ? "Critical" : "High",
                         Message = line.Trim(),
                         Source = logFile.FileName,
                         FilePath = logFile.FilePath

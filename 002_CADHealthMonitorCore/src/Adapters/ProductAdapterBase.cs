@@ -56,8 +56,7 @@ public abstract class ProductAdapterBase : IProductAdapter
                 continue;
 
             // Each pattern searches the whole tree separately, so a file matching two patterns
-            // (such as "*.log" and "c3d*.log") is listed twice, and nested listed folders repeat
-            // it again.
+            // (such as "*.log" and "c3d*.log") is found twice; the list keeps it once.
             foreach (string pattern in LogFilePatterns)
             {
                 try
@@ -90,7 +89,7 @@ public abstract class ProductAdapterBase : IProductAdapter
         }
 
         // Newest first; later parsing keeps this order.
-        return logFiles.OrderByDescending(f => f.ModifiedDate).ToList();
+        return logFiles.DistinctBy(f => f.FilePath).OrderByDescending(f => f.ModifiedDate).ToList();
     }
 
     public virtual List<LogEntry> ParseLogFile(LogFile logFile)

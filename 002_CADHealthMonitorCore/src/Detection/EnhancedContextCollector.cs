@@ -132,8 +132,10 @@ public partial class EnhancedContextCollector
                 var procs = Process.GetProcessesByName(name);
                 if (procs.Length > 0)
                 {
-                    // Only the first matching process is used when several instances are running.
-                    var proc = procs[0];
+                    // Only the first matching process is used when several instances are running;
+                    // each one's handle is released.
+                    foreach (var other in procs.Skip(1)) other.Dispose();
+                    using var proc = procs[0];
                     return new ProcessInfo
                     {
                         IsRunning = true,

@@ -223,8 +223,8 @@ public class IssueCorrelator
                     Confidence = CalculateGroupConfidence(matchingIssues, rule),
                     FixSuggestion = rule.FixSuggestion,
                     FixSuggestionEn = rule.FixSuggestionEn,
-                    FirstSeen = matchingIssues.Min(i => i.FirstSeen ?? DateTime.MaxValue),
-                    LastSeen = matchingIssues.Max(i => i.LastSeen ?? DateTime.MinValue)
+                    FirstSeen = matchingIssues.Min(i => i.FirstSeen),
+                    LastSeen = matchingIssues.Max(i => i.LastSeen)
                 };
 
                 // Ids are recorded only after the group is built, so one rule cannot claim the
@@ -431,8 +431,8 @@ public class IssueCorrelator
                     Confidence = 0.6 + Math.Min(0.2, cluster.Count * 0.05),
                     FixSuggestion = "راجع المشاكل معاً - قد يكون لها سبب مشترك",
                     FixSuggestionEn = "Review these issues together - they may share a common cause",
-                    FirstSeen = cluster.Min(c => c.FirstSeen ?? DateTime.MaxValue),
-                    LastSeen = cluster.Max(c => c.LastSeen ?? DateTime.MinValue)
+                    FirstSeen = cluster.Min(c => c.FirstSeen),
+                    LastSeen = cluster.Max(c => c.LastSeen)
                 };
 
                 groups.Add(group);

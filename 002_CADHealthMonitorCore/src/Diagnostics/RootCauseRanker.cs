@@ -211,10 +211,10 @@ public class RootCauseRanker
             if (issue.MatchedPattern != null && item.LogEvidence != null)
             {
                 // The comparison works in both directions: the log evidence may contain the
-                // pattern, or the pattern may contain the user's phrase. Both directions ignore
-                // case.
+                // pattern, or the pattern may contain the user's phrase, when there is one. Both
+                // directions ignore case.
                 if (item.LogEvidence.Contains(issue.MatchedPattern, StringComparison.OrdinalIgnoreCase) ||
-                    issue.MatchedPattern.Contains(item.UserPhrase ?? "", StringComparison.OrdinalIgnoreCase))
+                    (!string.IsNullOrEmpty(item.UserPhrase) && issue.MatchedPattern.Contains(item.UserPhrase, StringComparison.OrdinalIgnoreCase)))
                 {
                     // One item can count twice, once here and once for the knowledge-base check
                     // below. The score is capped at the end.

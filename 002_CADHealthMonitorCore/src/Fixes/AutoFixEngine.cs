@@ -394,15 +394,18 @@ namespace CADHealthMonitor.Core.Fixes
                     case "CLEAN-LOG-CACHE":
                         int logCount = 0;
                         long logSize = 0;
-                        var logPath = product.LogPath;
-                        if (!string.IsNullOrEmpty(logPath) && Directory.Exists(logPath))
+                        // The folders CleanOldLogsAsync cleans: the product's log folder and the
+                        // local Autodesk folder, each file counted once.
+                        var logPaths = new[] { product.LogPath, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Autodesk") }
+                            .Where(folder => !string.IsNullOrEmpty(folder) && Directory.Exists(folder)).ToList();
+                        if (logPaths.Count > 0)
                         {
                             try
                             {
                                 // 30 days, matching the cutoff in CleanOldLogsAsync.
                                 var cutoff = DateTime.Now.AddDays(-30);
-                                var allLogs = Directory.GetFiles(logPath, "*.log", SearchOption.AllDirectories)
-                                    .Concat(Directory.GetFiles(logPath, "*.err", SearchOption.AllDirectories));
+                                var allLogs = logPaths.SelectMany(logPath => Directory.GetFiles(logPath, "*.log", SearchOption.AllDirectories)
+                                    .Concat(Directory.GetFiles(logPath, "*.err", SearchOption.AllDirectories))).Distinct();
                                 foreach (var file in allLogs)
                                 {
                                     try
@@ -492,7 +495,7 @@ namespace CADHealthMonitor.Core.Fixes
                         {
                             try
                             {
-                                foreach (var file in Directory.GetFiles(docPath, pattern, SearchOption.AllDirectories))
+                                foreach (var file in Directory.GetFiles(docPath, pattern, new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
                                 {
                                     try
                                     {
@@ -986,7 +989,9 @@ namespace CADHealthMonitor.Core.Fixes
                     {
                         try
                         {
-                            var files = Directory.GetFiles(path, pattern, SearchOption.AllDirectories);
+                            // Protected folders inside (such as the junctions in Documents) are
+                            // passed over, not an end to the search.
+                            var files = Directory.GetFiles(path, pattern, new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
                             foreach (var file in files)
                             {
                                 try
@@ -1034,7 +1039,8 @@ namespace CADHealthMonitor.Core.Fixes
                     // Waits up to 10 seconds for the stop, then pauses 2 seconds before starting
                     // the service again. Exit codes are not read, so success reflects only that
                     // the processes launched.
-                    Process.Start(psi1)?.WaitForExit(10000);
+                    using (var stop = Process.Start(psi1))
+                        stop?.WaitForExit(10000);
                     Thread.Sleep(2000);
 
                     var psi2 = new ProcessStartInfo("net", "start spooler")
@@ -1044,7 +1050,8 @@ namespace CADHealthMonitor.Core.Fixes
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
 
-                    Process.Start(psi2)?.WaitForExit(10000);
+                    using (var start = Process.Start(psi2))
+                        start?.WaitForExit(10000);
 
                     return new FixResult
                     {
@@ -1123,8 +1130,11 @@ namespace CADHealthMonitor.Core.Fixes
             {
                 if (!Directory.Exists(_backupDir))
                     Directory.CreateDirectory(_backupDir);
-                // Files are stored by name only, without their folder path.
+                // Files are stored by name only, without their folder path; a file of the same
+                // name from another folder gets a numbered name beside the first.
                 var backupPath = Path.Combine(_backupDir, Path.GetFileName(filePath));
+                for (int n = 2; File.Exists(backupPath); n++)
+                    backupPath = Path.Combine(_backupDir, $"{Path.GetFileNameWithoutExtension(filePath)}_{n}{Path.GetExtension(filePath)}");
                 File.Copy(filePath, backupPath, true);
             }
             catch { }

@@ -181,16 +181,15 @@ namespace CADHealthMonitor.Core.KnowledgeBase
                     validation.MissingProblemTranslations = allProblemIds.ToList();
                 }
 
-                // The numerator counts every key in this file's "ui" object, including keys absent
-                // from en.json, so extra keys raise the figure and it can pass 100. The cast
+                // Only keys of en.json count, so extra keys don't raise the figure. The cast
                 // truncates: 37 of 40 keys gives 92.5, reported as 92.
                 validation.UICompletionPercent = referenceUIKeys.Count > 0 
-                    ? (int)((double)validation.UIKeysCount / referenceUIKeys.Count * 100) 
+                    ? (int)((double)(referenceUIKeys.Count - validation.MissingUIKeys.Count) / referenceUIKeys.Count * 100) 
                     : 0;
-                // TranslatedProblems counts every entry under "translations", including ids not in
-                // problems.json, so this can also pass 100. With 0 problems it reports 0, not 100.
+                // Only ids of problems.json count, not translations of ids no longer there. With 0
+                // problems it reports 0, not 100.
                 validation.ProblemCompletionPercent = allProblemIds.Count > 0 
-                    ? (int)((double)validation.TranslatedProblems / allProblemIds.Count * 100) 
+                    ? (int)((double)(allProblemIds.Count - validation.MissingProblemTranslations.Count) / allProblemIds.Count * 100) 
                     : 0;
             }
             catch (Exception ex)

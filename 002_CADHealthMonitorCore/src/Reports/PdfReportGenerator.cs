@@ -286,16 +286,17 @@ namespace CADHealthMonitor.Core.Reports
 
                             // ===== System Checks =====
                             mainCol.Item().PaddingTop(15);
-                            // The section is drawn only when at least one check exists. The
-                            // summary line below reads Summary directly.
+                            // The section is drawn only when at least one check exists, and its
+                            // summary line only when there is a Summary.
                             if (report.SystemDiagnostics?.Checks?.Any() == true)
                             {
                                 mainCol.Item().Text(L["SystemDiagnostics"]).FontSize(14).Bold();
-                                mainCol.Item().PaddingTop(3).Text(
-                                    $"{L["SystemChecksResult"]}: {report.SystemDiagnostics.Summary.PassedCount} ✓ | " +
-                                    $"{report.SystemDiagnostics.Summary.WarningCount} ⚠ | " +
-                                    $"{report.SystemDiagnostics.Summary.FailedCount} ✗")
-                                    .FontSize(9).FontColor(Colors.Grey.Darken1);
+                                if (report.SystemDiagnostics.Summary != null)
+                                    mainCol.Item().PaddingTop(3).Text(
+                                        $"{L["SystemChecksResult"]}: {report.SystemDiagnostics.Summary.PassedCount} ✓ | " +
+                                        $"{report.SystemDiagnostics.Summary.WarningCount} ⚠ | " +
+                                        $"{report.SystemDiagnostics.Summary.FailedCount} ✗")
+                                        .FontSize(9).FontColor(Colors.Grey.Darken1);
 
                                 // Skipped and Error checks are not drawn, so the listed entries
                                 // can be fewer than the summary counts.

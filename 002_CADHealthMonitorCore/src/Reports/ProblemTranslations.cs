@@ -191,7 +191,7 @@ namespace CADHealthMonitor.Core.Reports
                     // GetString throws on a non-string value, and EnumerateArray or
                     // EnumerateObject throw on the wrong JSON kind. Any of these lands in the
                     // catch, so one malformed entry drops every translation for that language.
-                    var doc = JsonDocument.Parse(File.ReadAllText(filePath));
+                    using var doc = JsonDocument.Parse(File.ReadAllText(filePath));
                     var data = new LanguageData
                     {
                         Problems = new Dictionary<string, ProblemEntry>(),

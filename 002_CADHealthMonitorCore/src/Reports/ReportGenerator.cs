@@ -63,7 +63,7 @@ namespace CADHealthMonitor.Core.Reports
                 try
                 {
                     var json = File.ReadAllText(filePath);
-                    var doc = JsonDocument.Parse(json);
+                    using var doc = JsonDocument.Parse(json);
                     // The root is cloned so the stored element does not depend on the lifetime of
                     // the JsonDocument it was parsed from.
                     _translations[lang] = doc.RootElement.Clone();
@@ -361,15 +361,14 @@ namespace CADHealthMonitor.Core.Reports
             // --- System Diagnostics Checks Section ---
             if (report.SystemDiagnostics?.Checks?.Any() == true)
             {
-                // Summary is read here without a null check. This section assumes that a report
-                // with checks always carries a summary.
+                // A report with checks but no Summary shows the header without its counts.
                 var ds = report.SystemDiagnostics.Summary;
                 var checksTitle = lang == "ar" ? "فحوصات بيئة النظام" : lang == "de" ? "Systemumgebungsdiagnose" : lang == "es" ? "Diagnóstico del Entorno del Sistema" : lang == "ja" ? "システム環境診断" : "System Environment Diagnostics";
 
                 sb.AppendLine($@"<div class='section'>
                     <div class='section-header'><span class='icon'>🖥️</span><span>{checksTitle}</span>
                         <span style='margin-{(lang == "ar" ? "right" : "left")}:auto; font-size:0.8em; opacity:0.8;'>
-                            ✅ {ds.PassedCount} | ⚠️ {ds.WarningCount} | ❌ {ds.FailedCount}
+                            {(ds == null ? "" : $"✅ {ds.PassedCount} | ⚠️ {ds.WarningCount} | ❌ {ds.FailedCount}")}
                         </span>
                     </div>
                     <div class='section-content'>");
@@ -392,7 +391,7 @@ namespace CADHealthMonitor.Core.Reports
                         <div class='status-icon'>{check.StatusIcon}</div>
                         <div class='content'>
                             <div class='check-name'>{displayName}{(check.Severity > CheckSeverity.None ? $"<span class='severity {check.Severity.ToString().ToLower()}'>{check.DisplaySeverity}</span>" : "")}</div>
-                            <div class='message'>{message}</div>");
+                            <div class='message'>{WebUtility.HtmlEncode(message)}</div>");
 
                     // The fix suggestion is hidden for passed checks, even when one is set.
                     if (!string.IsNullOrEmpty(fixSuggestion) && check.Status != CheckStatus.Passed)
@@ -704,7 +703,8 @@ body {{ font-family: 'Segoe UI', Tahoma, Arial, sans-serif; background: linear-g
                 sb.AppendLine($"━━━ {checksTitle} ━━━");
 
                 var checkResultsLabel = lang == "ar" ? "نتائج الفحص" : lang == "de" ? "Prüfergebnisse" : lang == "es" ? "Resultados" : lang == "ja" ? "チェック結果" : "Check Results";
-                sb.AppendLine($"  {checkResultsLabel}: {ds.PassedCount} ✓ | {ds.WarningCount} ⚠ | {ds.FailedCount} ✗");
+                if (ds != null)
+                    sb.AppendLine($"  {checkResultsLabel}: {ds.PassedCount} ✓ | {ds.WarningCount} ⚠ | {ds.FailedCount} ✗");
                 sb.AppendLine();
 
                 foreach (var check in report.SystemDiagnostics.Checks.Where(c => c.Status != CheckStatus.Skipped))

@@ -39,8 +39,9 @@ namespace CADHealthMonitor.Core.Reports
             }
 
             _historyFilePath = Path.Combine(dataPath, "report_history.json");
-            // Load never throws. A missing, unreadable or malformed file starts an empty history,
-            // and the next Save overwrites that file.
+            // Load never throws. A missing, unreadable or malformed file starts an empty history;
+            // an unreadable or malformed one is logged and kept as a copy before the next Save
+            // overwrites it.
             Load();
         }
 
@@ -217,8 +218,10 @@ namespace CADHealthMonitor.Core.Reports
                     _snapshots = new List<ReportSnapshot>();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Error("Failed to load report history", ex);
+                try { File.Copy(_historyFilePath, _historyFilePath + ".bak", true); } catch { }
                 _snapshots = new List<ReportSnapshot>();
             }
         }
