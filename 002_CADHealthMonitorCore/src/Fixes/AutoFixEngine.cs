@@ -17,6 +17,12 @@ namespace CADHealthMonitor.Core.Fixes
         private readonly string _backupDir;
         private bool _dryRun;
         private readonly SemaphoreSlim _fixLock = new(1, 1);
+        /// <summary>
+        /// The backup-file search, previewed and run: recursive, hidden files included, and
+        /// protected folders inside (such as the junctions in Documents) passed over rather than
+        /// ending the search.
+        /// </summary>
+        private static readonly EnumerationOptions BackupSearchOptions = new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
 
         public AutoFixEngine(bool dryRun = false)
         {
@@ -495,7 +501,7 @@ namespace CADHealthMonitor.Core.Fixes
                         {
                             try
                             {
-                                foreach (var file in Directory.GetFiles(docPath, pattern, new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
+                                foreach (var file in Directory.GetFiles(docPath, pattern, BackupSearchOptions))
                                 {
                                     try
                                     {
@@ -989,9 +995,7 @@ namespace CADHealthMonitor.Core.Fixes
                     {
                         try
                         {
-                            // Protected folders inside (such as the junctions in Documents) are
-                            // passed over, not an end to the search.
-                            var files = Directory.GetFiles(path, pattern, new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
+                            var files = Directory.GetFiles(path, pattern, BackupSearchOptions);
                             foreach (var file in files)
                             {
                                 try
