@@ -182,12 +182,12 @@ namespace CADHealthMonitor.Core
                             {
                                 // Upper-casing with the invariant culture makes the keyword match
                                 // case-insensitive regardless of the user's locale.
-                                var upterLine = line.ToUpperInvariant();
+                                var upperLine = line.ToUpperInvariant();
 
                                 // Check for critical errors
-                                if (upterLine.Contains("FATAL ERROR") ||
-                                    upterLine.Contains("ACCESS VIOLATION") ||
-                                    upterLine.Contains("UNHANDLED EXCEPTION"))
+                                if (upperLine.Contains("FATAL ERROR") ||
+                                    upperLine.Contains("ACCESS VIOLATION") ||
+                                    upperLine.Contains("UNHANDLED EXCEPTION"))
                                 {
                                     result.NewCriticalIssues++;
 
@@ -203,9 +203,9 @@ namespace CADHealthMonitor.Core
                                             : line.Trim()
                                     });
                                 }
-                                else if (upterLine.Contains("ERROR") || 
-                                         upterLine.Contains("CRASH") ||
-                                         upterLine.Contains("TERMINATED"))
+                                else if (upperLine.Contains("ERROR") || 
+                                         upperLine.Contains("CRASH") ||
+                                         upperLine.Contains("TERMINATED"))
                                 {
                                     result.NewErrorsFound++;
                                 }

@@ -1033,7 +1033,7 @@ namespace CADHealthMonitor.Core.Fixes
                 {
                     // "runas" asks Windows for elevation. UseShellExecute must be true for a Verb
                     // to take effect.
-                    var psi1 = new ProcessStartInfo("net", "stop spooler")
+                    var stopInfo = new ProcessStartInfo("net", "stop spooler")
                     {
                         UseShellExecute = true,
                         Verb = "runas",
@@ -1043,18 +1043,18 @@ namespace CADHealthMonitor.Core.Fixes
                     // Waits up to 10 seconds for the stop, then pauses 2 seconds before starting
                     // the service again. Exit codes are not read, so success reflects only that
                     // the processes launched.
-                    using (var stop = Process.Start(psi1))
+                    using (var stop = Process.Start(stopInfo))
                         stop?.WaitForExit(10000);
                     Thread.Sleep(2000);
 
-                    var psi2 = new ProcessStartInfo("net", "start spooler")
+                    var startInfo = new ProcessStartInfo("net", "start spooler")
                     {
                         UseShellExecute = true,
                         Verb = "runas",
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
 
-                    using (var start = Process.Start(psi2))
+                    using (var start = Process.Start(startInfo))
                         start?.WaitForExit(10000);
 
                     return new FixResult
