@@ -9,7 +9,7 @@ namespace CADHealthMonitor.Core.Reports;
 /// </summary>
 public class ExcelReportGenerator
 {
-    private Dictionary<string, string> _t = new();
+    private Dictionary<string, string> _translations = new();
     private string _lang = "ar";
     private bool _isRtl = true;
 
@@ -28,7 +28,7 @@ public class ExcelReportGenerator
         _isRtl = _lang == "ar";
         // The dictionary, language and direction fields hold the state of the current call and are
         // read by every helper below. They must all be assigned before the first sheet is built.
-        _t = GetTranslations(_lang);
+        _translations = GetTranslations(_lang);
 
         using var workbook = new XLWorkbook();
         
@@ -495,7 +495,7 @@ public class ExcelReportGenerator
     {
         // A missing key returns the key itself. A gap in a dictionary shows up as the raw key in
         // the sheet and never throws.
-        return _t.TryGetValue(key, out var value) ? value : key;
+        return _translations.TryGetValue(key, out var value) ? value : key;
     }
 
     /// <summary>

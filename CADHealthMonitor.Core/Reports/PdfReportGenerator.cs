@@ -39,7 +39,7 @@ namespace CADHealthMonitor.Core.Reports
         /// layout. Null or empty input returns "" (never null). "\r\n" is replaced before the lone
         /// "\r" and "\n". Otherwise "a\r\nb" would become "a  b" with two spaces instead of "a b".
         /// </summary>
-        private static string S(string? text)
+        private static string FlattenLineBreaks(string? text)
         {
             if (string.IsNullOrEmpty(text)) return text ?? "";
             return text.Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ");
@@ -223,7 +223,7 @@ namespace CADHealthMonitor.Core.Reports
                                 mainCol.Item().PaddingTop(15).Text(L["UserDescription"]).FontSize(14).Bold();
                                 mainCol.Item().PaddingTop(5).Background(Colors.Grey.Lighten4).Border(1).BorderColor(Colors.Grey.Lighten2)
                                     .Padding(10)
-                                    .Text($"\"{S(report.UserDescription.RawText)}\"").FontSize(11).Italic();
+                                    .Text($"\"{FlattenLineBreaks(report.UserDescription.RawText)}\"").FontSize(11).Italic();
                             }
 
                             if (report.MatchAnalysis != null)
@@ -235,7 +235,7 @@ namespace CADHealthMonitor.Core.Reports
                                     ? report.MatchAnalysis.SummaryText ?? L["NoAnalysis"]
                                     : report.MatchAnalysis.SummaryTextEn ?? report.MatchAnalysis.SummaryText ?? L["NoAnalysis"];
                                 mainCol.Item().PaddingTop(5).Padding(10).Background(Colors.Grey.Lighten4)
-                                    .Text(S(summaryText)).FontSize(10);
+                                    .Text(FlattenLineBreaks(summaryText)).FontSize(10);
                             }
 
                             if (report.DetectedIssues != null && report.DetectedIssues.Any())
@@ -271,7 +271,7 @@ namespace CADHealthMonitor.Core.Reports
 
                                             issueCol.Item().Row(issueRow =>
                                             {
-                                                issueRow.RelativeItem(1).Text(S(issueTitle)).FontSize(11).Bold();
+                                                issueRow.RelativeItem(1).Text(FlattenLineBreaks(issueTitle)).FontSize(11).Bold();
                                                 // The badge text is the enum name, passed through
                                                 // TranslateSeverity.
                                                 issueRow.ConstantItem(60).AlignRight().AlignCenter()
@@ -279,7 +279,7 @@ namespace CADHealthMonitor.Core.Reports
                                                     .Text(TranslateSeverity(issue.Severity.ToString(), lang))
                                                     .FontSize(8).FontColor(Colors.White);
                                             });
-                                            issueCol.Item().PaddingTop(3).Text(S(issueDesc)).FontSize(9).FontColor(Colors.Grey.Darken1);
+                                            issueCol.Item().PaddingTop(3).Text(FlattenLineBreaks(issueDesc)).FontSize(9).FontColor(Colors.Grey.Darken1);
                                         });
                                 }
                             }
@@ -330,9 +330,9 @@ namespace CADHealthMonitor.Core.Reports
                                     };
 
                                     // ===== دالة الترجمة للكيان نفسه =====
-                                    string chkName = S(GetLocalizedCheckName(chk, lang, isArabic));
-                                    string chkMsg = S(GetLocalizedCheckMessage(chk, lang, isArabic));
-                                    string chkFix = S(GetLocalizedCheckFix(chk, lang, isArabic));
+                                    string chkName = FlattenLineBreaks(GetLocalizedCheckName(chk, lang, isArabic));
+                                    string chkMsg = FlattenLineBreaks(GetLocalizedCheckMessage(chk, lang, isArabic));
+                                    string chkFix = FlattenLineBreaks(GetLocalizedCheckFix(chk, lang, isArabic));
 
                                     mainCol.Item().PaddingTop(4)
                                         .BorderLeft(3).BorderColor(statusColor).Background(bgColor).Padding(8)
@@ -382,10 +382,10 @@ namespace CADHealthMonitor.Core.Reports
                                     .Column(actCol =>
                                     {
                                         actCol.Item().Text("[!] " + L["Immediately"]).FontSize(11).Bold().FontColor(Colors.Red.Darken2);
-                                        foreach (var a in report.ImmediateActions.Take(3))
+                                        foreach (var action in report.ImmediateActions.Take(3))
                                         {
-                                            string title = GetLocalizedActionTitle(a.Title, a.TitleEn, lang, isArabic);
-                                            actCol.Item().PaddingTop(3).Text($"- {S(title)}").FontSize(10);
+                                            string title = GetLocalizedActionTitle(action.Title, action.TitleEn, lang, isArabic);
+                                            actCol.Item().PaddingTop(3).Text($"- {FlattenLineBreaks(title)}").FontSize(10);
                                         }
                                     });
                             }
@@ -396,10 +396,10 @@ namespace CADHealthMonitor.Core.Reports
                                     .Column(actCol =>
                                     {
                                         actCol.Item().Text("[i] " + L["Later"]).FontSize(11).Bold().FontColor(Colors.Orange.Darken2);
-                                        foreach (var a in report.PreventiveActions.Take(3))
+                                        foreach (var action in report.PreventiveActions.Take(3))
                                         {
-                                            string title = GetLocalizedActionTitle(a.Title, a.TitleEn, lang, isArabic);
-                                            actCol.Item().PaddingTop(3).Text($"- {S(title)}").FontSize(10);
+                                            string title = GetLocalizedActionTitle(action.Title, action.TitleEn, lang, isArabic);
+                                            actCol.Item().PaddingTop(3).Text($"- {FlattenLineBreaks(title)}").FontSize(10);
                                         }
                                     });
                             }
@@ -419,7 +419,7 @@ namespace CADHealthMonitor.Core.Reports
                                 .Column(disCol =>
                                 {
                                     disCol.Item().Text("[*] " + L["Disclaimer"]).FontSize(10).Bold();
-                                    disCol.Item().PaddingTop(3).Text(S(L["DisclaimerText"])).FontSize(8).FontColor(Colors.Grey.Darken1);
+                                    disCol.Item().PaddingTop(3).Text(FlattenLineBreaks(L["DisclaimerText"])).FontSize(8).FontColor(Colors.Grey.Darken1);
                                 });
                         });
 
