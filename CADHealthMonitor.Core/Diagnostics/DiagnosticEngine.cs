@@ -698,10 +698,10 @@ public class DiagnosticEngine
                     // lookup key for GetActionText.
                     if (!report.PreventiveActions.Any(a => a.TitleEn == action))
                     {
-                        var prevTitle = GetActionText(action, lang);
+                        var preventiveTitle = GetActionText(action, lang);
                         report.PreventiveActions.Add(new ActionItem
                         {
-                            Title = prevTitle,
+                            Title = preventiveTitle,
                             TitleEn = action,
                             Priority = "Next",
                             Importance = Severity.Medium
@@ -942,15 +942,15 @@ public class DiagnosticEngine
         // تعديل الثقة حسب فحوصات النظام
         if (report.SystemDiagnostics?.Checks?.Count > 0)
         {
-            var s = report.SystemDiagnostics.Summary;
+            var systemSummary = report.SystemDiagnostics.Summary;
             score += 10; // فحوصات النظام تعزز الثقة
-            basis.Add($"تم فحص {s.TotalChecks} عنصر في بيئة النظام ({s.PassedCount} ناجح)");
-            basisEn.Add($"Ran {s.TotalChecks} system environment checks ({s.PassedCount} passed)");
-            if (s.FailedCount > 0)
+            basis.Add($"تم فحص {systemSummary.TotalChecks} عنصر في بيئة النظام ({systemSummary.PassedCount} ناجح)");
+            basisEn.Add($"Ran {systemSummary.TotalChecks} system environment checks ({systemSummary.PassedCount} passed)");
+            if (systemSummary.FailedCount > 0)
             {
                 score += 5; // اكتشاف مشاكل حرجة في النظام يعزز الثقة
-                basis.Add($"اكتشاف {s.FailedCount} مشكلة حرجة في النظام");
-                basisEn.Add($"Detected {s.FailedCount} critical system issues");
+                basis.Add($"اكتشاف {systemSummary.FailedCount} مشكلة حرجة في النظام");
+                basisEn.Add($"Detected {systemSummary.FailedCount} critical system issues");
             }
         }
 

@@ -357,20 +357,20 @@ public class IssueCorrelator
         baseConfidence += Math.Min(0.15, totalOccurrences * 0.02);
 
         // Temporal proximity bonus (issues occurred close together)
-        var timestamps = issues.Where(i => i.FirstSeen.HasValue && i.LastSeen.HasValue).ToList();
+        var timedIssues = issues.Where(i => i.FirstSeen.HasValue && i.LastSeen.HasValue).ToList();
         // Only issues with both FirstSeen and LastSeen count here. With fewer than two such
         // issues, no time bonus is added.
-        if (timestamps.Count >= 2)
+        if (timedIssues.Count >= 2)
         {
-            var firstOccurrence = timestamps.Min(i => i.FirstSeen!.Value);
-            var lastOccurrence = timestamps.Max(i => i.LastSeen!.Value);
+            var firstOccurrence = timedIssues.Min(i => i.FirstSeen!.Value);
+            var lastOccurrence = timedIssues.Max(i => i.LastSeen!.Value);
             // The span runs from the earliest FirstSeen to the latest LastSeen. It is not the gap
             // between issues, so one long-running issue removes the bonus.
-            var timeSpan = (lastOccurrence - firstOccurrence).TotalHours;
+            var spanHours = (lastOccurrence - firstOccurrence).TotalHours;
 
-            if (timeSpan < 1) baseConfidence += 0.15; // Within an hour
-            else if (timeSpan < 24) baseConfidence += 0.1; // Within a day
-            else if (timeSpan < 72) baseConfidence += 0.05; // Within 3 days
+            if (spanHours < 1) baseConfidence += 0.15; // Within an hour
+            else if (spanHours < 24) baseConfidence += 0.1; // Within a day
+            else if (spanHours < 72) baseConfidence += 0.05; // Within 3 days
         }
 
         // The uncapped maximum is 0.5 + 0.2 + 0.15 + 0.15 = 1.0. The cap keeps a rule group below

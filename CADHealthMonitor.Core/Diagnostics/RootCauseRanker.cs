@@ -160,18 +160,18 @@ public class RootCauseRanker
             double boost = 0;
 
             // الخطورة والعدد الكلي للحوادث في المجموعة / Severity and total occurrences in group
-            boost += (int)group.CombinedSeverity / 10.0 * 0.25;
+            boost += (int)group.CombinedSeverity / 10.0 * W_SEVERITY;
             // With 20 or more occurrences the frequency part is capped at 1.0. For example, 10
             // occurrences gives 0.5 and adds 0.1.
             var freqScore = Math.Min(1.0, group.TotalOccurrences / 20.0);
-            boost += freqScore * 0.20;
+            boost += freqScore * W_FREQUENCY;
 
             // الحداثة / Recency
             if (group.LastSeen.HasValue)
             {
                 var hours = (DateTime.Now - group.LastSeen.Value).TotalHours;
                 var recency = hours < 24 ? 1.0 : hours < 168 ? 0.5 : 0.2;
-                boost += recency * 0.20;
+                boost += recency * W_RECENCY;
             }
 
             // عدد المشاكل في المجموعة (المزيد = أكثر ارتباطاً) / More issues = more correlated
@@ -313,22 +313,22 @@ public class RootCauseRanker
     private string GenerateExplanation(RankedIssue ranked, string lang)
     {
         var parts = new List<string>();
-        var f = ranked.Factors;
+        var factors = ranked.Factors;
 
         if (lang == "ar")
         {
             // A factor appears in the explanation when it passes these thresholds. Severity
             // qualifies at High or Critical.
-            if (f.SeverityScore >= 0.7)
+            if (factors.SeverityScore >= 0.7)
                 parts.Add($"خطورة عالية ({ranked.Issue.Severity})");
-            if (f.FrequencyScore >= 0.5)
+            if (factors.FrequencyScore >= 0.5)
                 parts.Add($"تكرر {ranked.Issue.OccurrenceCount} مرة");
-            if (f.RecencyScore >= 0.7)
+            if (factors.RecencyScore >= 0.7)
                 parts.Add("حدث مؤخراً");
-            if (f.UserMatchScore >= 0.3)
+            if (factors.UserMatchScore >= 0.3)
                 parts.Add("يتطابق مع وصفك");
             // A missing context defaults to exactly 0.3, so it always adds this phrase.
-            if (f.ContextScore >= 0.3)
+            if (factors.ContextScore >= 0.3)
                 parts.Add("مرتبط بسياق الجلسة");
 
             return parts.Any()
@@ -337,15 +337,15 @@ public class RootCauseRanker
         }
         else
         {
-            if (f.SeverityScore >= 0.7)
+            if (factors.SeverityScore >= 0.7)
                 parts.Add($"high severity ({ranked.Issue.Severity})");
-            if (f.FrequencyScore >= 0.5)
+            if (factors.FrequencyScore >= 0.5)
                 parts.Add($"occurred {ranked.Issue.OccurrenceCount} times");
-            if (f.RecencyScore >= 0.7)
+            if (factors.RecencyScore >= 0.7)
                 parts.Add("happened recently");
-            if (f.UserMatchScore >= 0.3)
+            if (factors.UserMatchScore >= 0.3)
                 parts.Add("matches your description");
-            if (f.ContextScore >= 0.3)
+            if (factors.ContextScore >= 0.3)
                 parts.Add("related to session context");
 
             return parts.Any()

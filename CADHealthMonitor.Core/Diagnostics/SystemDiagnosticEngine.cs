@@ -92,44 +92,44 @@ public class SystemDiagnosticEngine
         var total = env.TotalRAM_GB;
         var avail = env.AvailableRAM_GB > 0 ? env.AvailableRAM_GB : Math.Round((gc.TotalAvailableMemoryBytes - gc.MemoryLoadBytes) / GB, 1);
         var used = total > 0 ? (int)Math.Round((total - avail) * 100 / total) : 0;
-        var t = F(total);
-        var a = F(avail);
-        var p = $"{used}%";
-        c.Details["TotalRAM_GB"] = t;
-        c.Details["AvailableRAM_GB"] = a;
-        c.Details["UsedPercent"] = p;
+        var totalText = F(total);
+        var availText = F(avail);
+        var usedText = $"{used}%";
+        c.Details["TotalRAM_GB"] = totalText;
+        c.Details["AvailableRAM_GB"] = availText;
+        c.Details["UsedPercent"] = usedText;
 
         if (used >= 90)
             Set(c, CheckStatus.Failed, CheckSeverity.Critical,
-                $"الذاكرة المتاحة منخفضة جداً: {a} GB من {t} GB (مستخدم {p})", $"Very low available RAM: {a} GB of {t} GB ({p} used)",
+                $"الذاكرة المتاحة منخفضة جداً: {availText} GB من {totalText} GB (مستخدم {usedText})", $"Very low available RAM: {availText} GB of {totalText} GB ({usedText} used)",
                 "أغلق البرامج غير الضرورية فوراً، أو أعد تشغيل الجهاز، أو قم بزيادة الذاكرة", "Close unnecessary programs immediately, restart the computer or add more RAM");
         else if (used >= 80)
             Set(c, CheckStatus.Warning, CheckSeverity.High,
-                $"الذاكرة المتاحة منخفضة: {a} GB من {t} GB (مستخدم {p})", $"Low available RAM: {a} GB of {t} GB ({p} used)",
+                $"الذاكرة المتاحة منخفضة: {availText} GB من {totalText} GB (مستخدم {usedText})", $"Low available RAM: {availText} GB of {totalText} GB ({usedText} used)",
                 "أغلق بعض البرامج لتحرير الذاكرة", "Close some programs to free memory");
         // A 16 GB machine reports a little less usable memory, hence the rounding up.
         else if (Math.Ceiling(total) < 16)
             Set(c, CheckStatus.Warning, CheckSeverity.Medium,
-                $"إجمالي الذاكرة ({t} GB) أقل من الموصى به لمنتجات Autodesk (16 GB)", $"Total RAM ({t} GB) is below the recommendation for Autodesk products (16 GB)",
+                $"إجمالي الذاكرة ({totalText} GB) أقل من الموصى به لمنتجات Autodesk (16 GB)", $"Total RAM ({totalText} GB) is below the recommendation for Autodesk products (16 GB)",
                 "يُنصح بالترقية إلى 16 GB من الذاكرة على الأقل", "Upgrading to at least 16 GB of RAM is recommended");
         else
-            Set(c, CheckStatus.Passed, CheckSeverity.None, $"الذاكرة سليمة: {a} GB متاحة من {t} GB", $"RAM OK: {a} GB available of {t} GB");
+            Set(c, CheckStatus.Passed, CheckSeverity.None, $"الذاكرة سليمة: {availText} GB متاحة من {totalText} GB", $"RAM OK: {availText} GB available of {totalText} GB");
     }
 
     private static void CheckDisk(SystemCheck c, SystemEnvironment env)
     {
         // The collector measures the system drive, which only Windows has; elsewhere the root.
         var free = OperatingSystem.IsWindows() ? env.DiskFreeSpace_GB : Math.Round(new DriveInfo("/").AvailableFreeSpace / GB, 1);
-        var f = F(free);
-        c.Details["SystemFreeGB"] = f;
+        var freeText = F(free);
+        c.Details["SystemFreeGB"] = freeText;
         const string fix = "احذف الملفات القديمة أو قم بتوسيع القرص", fixEn = "Delete old files or extend the disk";
 
         if (free < 10)
-            Set(c, CheckStatus.Failed, CheckSeverity.High, $"مساحة القرص منخفضة جداً: {f} GB متاحة", $"Very low disk space: {f} GB available", fix, fixEn);
+            Set(c, CheckStatus.Failed, CheckSeverity.High, $"مساحة القرص منخفضة جداً: {freeText} GB متاحة", $"Very low disk space: {freeText} GB available", fix, fixEn);
         else if (free < 30)
-            Set(c, CheckStatus.Warning, CheckSeverity.Medium, $"مساحة القرص منخفضة: {f} GB متاحة", $"Low disk space: {f} GB available", fix, fixEn);
+            Set(c, CheckStatus.Warning, CheckSeverity.Medium, $"مساحة القرص منخفضة: {freeText} GB متاحة", $"Low disk space: {freeText} GB available", fix, fixEn);
         else
-            Set(c, CheckStatus.Passed, CheckSeverity.None, $"مساحة القرص سليمة: {f} GB متاحة", $"Disk space OK: {f} GB available");
+            Set(c, CheckStatus.Passed, CheckSeverity.None, $"مساحة القرص سليمة: {freeText} GB متاحة", $"Disk space OK: {freeText} GB available");
     }
 
     private static void CheckDpi(SystemCheck c)
@@ -256,18 +256,18 @@ public class SystemDiagnosticEngine
     private static void CheckTemp(SystemCheck c)
     {
         var mb = FolderSize(Path.GetTempPath()).Bytes / MB;
-        var s = F(mb);
-        c.Details["TotalTempSize_MB"] = s;
+        var sizeText = F(mb);
+        c.Details["TotalTempSize_MB"] = sizeText;
 
         if (mb > 2048)
         {
-            Set(c, CheckStatus.Warning, CheckSeverity.Medium, $"مجلد الملفات المؤقتة كبير ({s} MB) — قد يؤثر على الأداء",
-                $"Temp folder large ({s} MB) — may affect performance",
+            Set(c, CheckStatus.Warning, CheckSeverity.Medium, $"مجلد الملفات المؤقتة كبير ({sizeText} MB) — قد يؤثر على الأداء",
+                $"Temp folder large ({sizeText} MB) — may affect performance",
                 "احذف الملفات المؤقتة باستخدام أداة تنظيف القرص في Windows", "Delete temporary files with Windows Disk Cleanup");
             c.AutoFixId = "CLEAN-TEMP";
         }
         else
-            Set(c, CheckStatus.Passed, CheckSeverity.None, $"الملفات المؤقتة ({s} MB) ضمن المعدل الطبيعي", $"Temporary files ({s} MB) within the normal range");
+            Set(c, CheckStatus.Passed, CheckSeverity.None, $"الملفات المؤقتة ({sizeText} MB) ضمن المعدل الطبيعي", $"Temporary files ({sizeText} MB) within the normal range");
     }
 
     private static void CheckPageFile(SystemCheck c)
@@ -275,15 +275,15 @@ public class SystemDiagnosticEngine
         // FreeVirtualMemory is the commit space still free (RAM plus page file), in KB.
         var os = Wmi("SELECT FreeVirtualMemory FROM Win32_OperatingSystem").FirstOrDefault() ?? throw new PlatformNotSupportedException();
         var avail = Math.Round(Convert.ToDouble(os["FreeVirtualMemory"]) * 1024 / GB, 1);
-        var a = F(avail);
-        c.Details["AvailPageFile_GB"] = a;
+        var availText = F(avail);
+        c.Details["AvailPageFile_GB"] = availText;
 
         if (avail < 4)
-            Set(c, CheckStatus.Warning, CheckSeverity.Medium, $"الذاكرة الافتراضية المتاحة منخفضة ({a} GB)", $"Low virtual memory available ({a} GB)",
+            Set(c, CheckStatus.Warning, CheckSeverity.Medium, $"الذاكرة الافتراضية المتاحة منخفضة ({availText} GB)", $"Low virtual memory available ({availText} GB)",
                 "خصائص النظام > خيارات متقدمة > الأداء > الذاكرة الظاهرية > اضبطها على 1.5 ضعف حجم الذاكرة RAM",
                 "System Properties > Advanced > Performance > Virtual memory > set to 1.5× RAM");
         else
-            Set(c, CheckStatus.Passed, CheckSeverity.None, $"الذاكرة الافتراضية سليمة ({a} GB متاحة)", $"Virtual memory OK ({a} GB available)");
+            Set(c, CheckStatus.Passed, CheckSeverity.None, $"الذاكرة الافتراضية سليمة ({availText} GB متاحة)", $"Virtual memory OK ({availText} GB available)");
     }
 
     private static void CheckGpu(SystemCheck c, SystemEnvironment env)

@@ -467,8 +467,8 @@ namespace CADHealthMonitor.Core.TextAnalysis
                     UserPhrase = keyword.OriginalPhrase ?? keyword.Keyword,
                     Weight = keyword.Weight,
                     IsMatched = false,
-                    LogEvidence = null,  // ✅ تجربة السجلات
-                    KnowledgeBaseMatch = null  // ✅ المشاكل المعروفة
+                    LogEvidence = null,  // تجربة السجلات
+                    KnowledgeBaseMatch = null  // المشاكل المعروفة
                 };
                 
                 // البحث في السجلات
@@ -501,12 +501,12 @@ namespace CADHealthMonitor.Core.TextAnalysis
                 {
                     // Indicators are read from issue.Problem, while the displayed title below
                     // comes from issue.Translation, falling back to ProblemId when that is null.
-                    var translation = issue.Problem;
+                    var problem = issue.Problem;
                     // True only when some problem indicator contains some keyword indicator,
                     // ignoring case; a null Problem or a null Indicators list gives false.
-                    bool titleMatches = translation?.Indicators?.Any(i => 
+                    bool indicatorsMatch = problem?.Indicators?.Any(i => 
                         keyword.LogIndicators.Any(li => i.Contains(li, StringComparison.OrdinalIgnoreCase))) == true;
-                    if (titleMatches)
+                    if (indicatorsMatch)
                     {
                         matchItem.KnowledgeBaseMatch = $"✓ {issue.Translation?.Title ?? issue.ProblemId}";
                         // If the log search already credited this keyword, only the knowledge-base
@@ -519,7 +519,7 @@ namespace CADHealthMonitor.Core.TextAnalysis
                     }
                 }
                 
-                // ✅ if not found anything, explicitly mark as not found
+                // if not found anything, explicitly mark as not found
                 if (matchItem.LogEvidence == null)
                     matchItem.LogEvidence = "✗ لم يُعثر عليه";
                 // Both evidence fields always end up non-null, so display code can show them
@@ -552,12 +552,12 @@ namespace CADHealthMonitor.Core.TextAnalysis
             // حساب النسبة
             int matchScore = totalWeight > 0 ? (matchedWeight * 100 / totalWeight) : 0;
             
-            // ✅ معاملة خاصة: لو السياق يدعم الوصف بقوة
-            var hasStrongContext = CalculateContextBonus(userDescription, context);
+            // معاملة خاصة: لو السياق يدعم الوصف بقوة
+            var contextBonus = CalculateContextBonus(userDescription, context);
             // Example: weights 3, 2 and 1 with the 3 and 1 matched give 4*100/6 = 66 by integer
             // division; a context bonus of 5 raises it to 71, which is Good. The cap of 98 means a
             // score never shows 100, but Excellent (90 to 98) stays reachable.
-            matchScore = Math.Min(98, matchScore + hasStrongContext);
+            matchScore = Math.Min(98, matchScore + contextBonus);
             
             return new MatchResult
             {
@@ -580,16 +580,16 @@ namespace CADHealthMonitor.Core.TextAnalysis
             
             text = text.ToLowerInvariant();
             
-            // ✅ إزالة التشكيل
+            // إزالة التشكيل
             text = System.Text.RegularExpressions.Regex.Replace(text, @"[\u064B-\u065F]", "");
             
-            // ✅ توحيد الألف
+            // توحيد الألف
             text = text.Replace("أ", "ا").Replace("إ", "ا").Replace("آ", "ا");
             
-            // ✅ توحيد التاء المربوطة والهاء
+            // توحيد التاء المربوطة والهاء
             text = text.Replace("ة", "ه");
             
-            // ✅ توحيد الياء
+            // توحيد الياء
             text = text.Replace("ى", "ي");
             
             return text;
