@@ -413,7 +413,7 @@ internal sealed class Text : Element
     /// </summary>
     private static IEnumerable<((string Text, XFont Font, Span Span, double Width) Word, int Dir)> Order(TextLine line, bool rightToLeft)
     {
-        int page = rightToLeft ? -1 : 1, before = page, n = line.Words.Count;
+        int pageDir = rightToLeft ? -1 : 1, before = pageDir, n = line.Words.Count;
         var dir = new int[n];
         for (int i = 0; i < n; i++)
         {
@@ -426,12 +426,12 @@ internal sealed class Text : Element
         {
             if (dir[i] != 0) continue;
             int prev = dir.Take(i).LastOrDefault(d => d != 0), next = dir.Skip(i).FirstOrDefault(d => d != 0);
-            dir[i] = prev == next && prev != 0 ? prev : page;
+            dir[i] = prev == next && prev != 0 ? prev : pageDir;
         }
         var order = Enumerable.Range(0, n).ToArray();
         for (int i = 0, j; i < n; i = j + 1)
         {
-            for (j = i; j < n && dir[j] != page; j++) { }
+            for (j = i; j < n && dir[j] != pageDir; j++) { }
             Array.Reverse(order, i, j - i);
         }
         return order.Select(i => (line.Words[i], dir[i]));
