@@ -352,10 +352,10 @@ public class DiagnosticEngine
             }
         }
 
-        // Issues are sorted by severity as an integer and then by occurrence count.
+        // Issues are sorted by severity and then by occurrence count.
         // GenerateActions relies on this order when it takes the first three.
         return issueDict.Values
-            .OrderByDescending(i => (int)i.Severity)
+            .OrderByDescending(i => i.Severity)
             .ThenByDescending(i => i.OccurrenceCount)
             .ToList();
     }
@@ -530,7 +530,7 @@ public class DiagnosticEngine
         {
             // أخذ المشكلة الأشد خطورة والأكثر تكراراً في المجموعة كتمثيل
             var representative = group.Issues
-                .OrderByDescending(i => (int)i.Severity)
+                .OrderByDescending(i => i.Severity)
                 .ThenByDescending(i => i.OccurrenceCount)
                 .First();
 

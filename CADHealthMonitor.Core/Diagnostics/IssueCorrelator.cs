@@ -260,7 +260,7 @@ public class IssueCorrelator
 
         // Sort groups by severity and confidence
         result.Groups = result.Groups
-            .OrderByDescending(g => (int)g.CombinedSeverity)
+            .OrderByDescending(g => g.CombinedSeverity)
             .ThenByDescending(g => g.Confidence)
             .ThenByDescending(g => g.TotalOccurrences)
             .ToList();
@@ -286,7 +286,7 @@ public class IssueCorrelator
         {
             // Use the most severe/most frequent issue as the representative
             var primaryIssue = group.Issues
-                .OrderByDescending(i => (int)i.Severity)
+                .OrderByDescending(i => i.Severity)
                 .ThenByDescending(i => i.OccurrenceCount)
                 .First();
 

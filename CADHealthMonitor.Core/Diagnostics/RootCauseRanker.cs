@@ -185,7 +185,7 @@ public class RootCauseRanker
         // Ties on confidence are broken by severity and then by total occurrences.
         return groups
             .OrderByDescending(g => g.Confidence)
-            .ThenByDescending(g => (int)g.CombinedSeverity)
+            .ThenByDescending(g => g.CombinedSeverity)
             .ThenByDescending(g => g.TotalOccurrences)
             .ToList();
     }
